@@ -1,0 +1,10 @@
+namespace Melrotec.Core.Contract;
+
+/// <summary>
+/// Pack or Personal file ownership.
+/// </summary>
+public enum PackFileMode
+{
+    Pack,
+    Personal,
+}

@@ -1,0 +1,9 @@
+namespace Melrotec.Core.Memory;
+
+/// <summary>
+/// TotalBytes returns null when the size is unknown.
+/// </summary>
+public interface IPhysicalMemory
+{
+    ulong? TotalBytes();
+}

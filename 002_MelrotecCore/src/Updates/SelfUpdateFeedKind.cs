@@ -1,0 +1,10 @@
+namespace Melrotec.Core.Updates;
+
+/// <summary>
+/// Web or Local update feed.
+/// </summary>
+public enum SelfUpdateFeedKind
+{
+    Web,
+    Local,
+}
