@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Melrotec.Core.Io;
 
 namespace Melrotec.Core.Contract;
 

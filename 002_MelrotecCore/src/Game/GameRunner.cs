@@ -85,7 +85,7 @@ public sealed class GameRunner
         _report = report;
         _serverPort = serverPort;
         _now = now ?? (() => DateTimeOffset.Now);
-        QuickPlayTarget = LaunchArgs.QuickPlayAddress("mc.server.example", serverPort);
+        QuickPlayTarget = LaunchArgs.QuickPlayAddress("play.game-server.example", serverPort);
     }
 
     /// <summary>Адрес сервера, куда игра заходит сразу после старта.</summary>
@@ -435,15 +435,15 @@ public sealed class GameRunner
         {
             _log.Warn("разбор выхода игры упал: " + ex.GetType().Name);
             // When parsing fails, a zero code is still taken as a clean exit, but a non-zero code
-            // is reported as a mod crash, never as clean.
-            return code == 0 ? CrashCause.None : CrashCause.Mod;
+            // is reported as a generic crash, never as clean.
+            return code == 0 ? CrashCause.None : CrashCause.Generic;
         }
     }
 
     /// <summary>TASK-25/15: явный класс важнее общего exit!=0.</summary>
     public static LauncherErrorCode CrashError(CrashCause cause, MemoryChoice memory) => cause switch
     {
-        CrashCause.Oom => memory.Gb >= memory.MaxGb ? LauncherErrorCode.GameOom13 : LauncherErrorCode.GameOom12,
+        CrashCause.Oom => memory.Gb >= memory.MaxGb ? LauncherErrorCode.GameOomAtMax : LauncherErrorCode.GameOom,
         CrashCause.OffHeap => LauncherErrorCode.GameOffHeap,
         CrashCause.Gpu => LauncherErrorCode.GameGpu,
         _ => LauncherErrorCode.GameCrash,

@@ -278,7 +278,7 @@ public sealed partial class RunReport
         ["NEO_PATH"] = ["A", "B"],
         ["NEO_PATCHED_MATCH_PIN"] = ["0", "1"],
         ["NEO_SKIPPED_ALREADY"] = ["0", "1"],
-        ["QUICKPLAY_TARGET"] = ["play.mc-server.example:25565", "play.mc-server.example:25566"],
+        ["QUICKPLAY_TARGET"] = ["play.game-server.example:25565", "play.game-server.example:25566"],
         ["GAME_STARTED"] = ["0", "1"],
         ["WINDOW_HIDDEN_DURING_GAME"] = ["0", "1"],
         ["GAME_EXIT_MESSAGE"] = ["NONE", "ERROR"],

@@ -76,7 +76,7 @@ public static class MemoryPlan
     /// Выбор по объёму ОЗУ в байтах. <c>null</c> значит, что объём неизвестен
     /// (<see cref="UnknownRamGb"/>).
     /// </summary>
-    public static MemoryChoice ForBytes(ulong? ramBytes, int? chosenGb) =>
+    public static MemoryChoice ForBytes(ulong? ramBytes, int? chosenGb = null) =>
         For(ramBytes is { } v ? RoundGb(v) : UnknownRamGb, chosenGb);
 
     /// <summary>Выбор по объёму ОЗУ в ГБ. При <c>null</c> берётся объём по умолчанию,

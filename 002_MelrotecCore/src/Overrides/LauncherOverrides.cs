@@ -68,7 +68,7 @@ public static class OverridesFile
 
     /// <summary>Допустимые значения сервера.</summary>
     public static readonly IReadOnlyList<string> AllowedServers =
-        ["play.game.example:25565", "play.game.example:25566"];
+        ["play.game-server.example:25565", "play.game-server.example:25566"];
 
     private static readonly HashSet<string> Keys =
         new(StringComparer.Ordinal) { "packVersion", "packManifestSha256", "server", "updateFeedDir" };

@@ -37,7 +37,7 @@ public sealed class HsErrScrubber
     /// <param name="literalToken">
     /// Токен сессии, если известен: его вхождения заменяются точно, с учётом регистра.
     /// </param>
-    public HsErrScrubResult Scrub(IReadOnlyList<string> dirs, DateTime? sinceUtc, string? literalToken)
+    public HsErrScrubResult Scrub(IReadOnlyList<string> dirs, DateTime? sinceUtc = null, string? literalToken = null)
     {
         // A token shorter than MinLiteralLength is ignored, so only the general token search runs;
         // null and empty behave the same way.

@@ -14,8 +14,8 @@ public sealed record KeyApplyResult(string? NewText, IReadOnlyList<KeyResult> Ke
     public int Count(KeyOutcome o) => Keys.Count(k => k.Outcome == o);
 
     /// <summary>
-    /// Keys that ended Changed, AlreadyNew or Unchecked all count as added. Every other outcome
+    /// Keys that ended AddedToSection, SectionAdded or FileCreated all count as added. Every other outcome
     /// does not.
     /// </summary>
-    public int Added => Keys.Count(k => k.Outcome is KeyOutcome.Changed or KeyOutcome.AlreadyNew or KeyOutcome.Unchecked);
+    public int Added => Keys.Count(k => k.Outcome is KeyOutcome.AddedToSection or KeyOutcome.SectionAdded or KeyOutcome.FileCreated);
 }

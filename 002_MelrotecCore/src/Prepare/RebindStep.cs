@@ -69,7 +69,7 @@ public sealed class RebindStep
         ct.ThrowIfCancellationRequested();
 
         // A null manifest is treated as a pack with no rebind table.
-        if (manifest is null || manifest.RebindsVerdict == RebindsVerdict.Absent)
+        if (manifest is null || manifest.RebindsVerdict == RebindsVerdict.None)
         {
             return RebindStepResult.None(0);
         }
@@ -557,7 +557,7 @@ public sealed class RebindStep
                     return false;
                 }
 
-                _mover.Move(tmp, full, System.Threading.Timeout.Infinite);
+                _mover.Move(tmp, full);
                 return true;
             }
             catch (IOException)

@@ -12,5 +12,5 @@ public sealed record LauncherSettings(
     /// <summary>
     /// No game folder and no memory choice. A null GameDir makes ResolveStartRoot run the picker.
     /// </summary>
-    public static LauncherSettings Default { get; } = new(null);
+    public static LauncherSettings Default { get; } = new(GameDir: null);
 }

@@ -75,7 +75,7 @@ public sealed class ServerListPing
     public const int MaxPacketBytes = 65536;
     public const int MaxJsonDepth = 16;
 
-    public ServerListPing(string host = "play.server.example", int port = 25565)
+    public ServerListPing(string host = "play.game-server.example", int port = 25565)
     {
         Host = host;
         Port = port;

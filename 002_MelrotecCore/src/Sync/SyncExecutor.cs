@@ -16,16 +16,6 @@ namespace Melrotec.Core.Sync;
 /// size = −1 — reparse point: по нашей конвенции он чужой.
 public sealed record DiskEntry(long Size, string? Sha256);
 
-public sealed record DiskSnapshot(
-    IReadOnlyDictionary<string, DiskEntry> Files,
-    IReadOnlyDictionary<string, DiskEntry> Tools,
-    long ElapsedMs);
-
-public sealed record ExecResult(
-    int ObjectsDownloaded,
-    int ToolsDownloaded,
-    IReadOnlyList<string> ChangedPaths);
-
 /// Шаг 4: качает блобы, раскладывает копии одинаковых файлов, удаляет лишнее
 /// и записывает манифест как установленный. Из упавших задач наружу уходит
 /// самое тяжёлое исключение, а не первое.

@@ -98,9 +98,9 @@ public static class SyncPlanner
         var tools2 = manifest.Tools.Select(t =>
         {
             tools.TryGetValue(t.FileName, out var e);
-            var reason = e == null ? SyncReason.ToolMissing
-                       : e.Size == t.Size && string.Equals(e.Sha256, t.Sha256, StringComparison.Ordinal) ? SyncReason.ToolOk
-                       : SyncReason.ToolCorrupt;
+            var reason = e == null ? SyncReason.New
+                       : e.Size == t.Size && string.Equals(e.Sha256, t.Sha256, StringComparison.Ordinal) ? SyncReason.Keep
+                       : SyncReason.Corrupt;
             return new PlannedTool(t, reason);
         }).ToList();
 

@@ -149,7 +149,7 @@ public sealed class SyncService
         {
             return Finish(new SyncResult(
                 SyncOutcome.Refused,
-                Message: "Скрытая настройка overrides.json испорчена: " + _overrides.Error,
+                Version: null, Text: "Скрытая настройка overrides.json испорчена: " + _overrides.Error,
                 Stats: stats));
         }
         context.refreshed = false;
@@ -188,11 +188,11 @@ public sealed class SyncService
                 {
                     Rep("MIN_LAUNCHER", "TOO_OLD");
                     return Finish(new SyncResult(SyncOutcome.TooOld,
-                        Message: "Лаунчер устарел — скачай новую версию", Stats: stats));
+                        Version: null, Text: "Лаунчер устарел — скачай новую версию", Stats: stats));
                 }
                 if (parsed.Verdict != ContractVerdict.Ok)
                 {
-                    return Finish(new SyncResult(SyncOutcome.Refused, Message: TextRefused, Stats: stats));
+                    return Finish(new SyncResult(SyncOutcome.Refused, Version: null, Text: TextRefused, Stats: stats));
                 }
                 Rep("MIN_LAUNCHER", "OK");
                 version = parsed.Pointer!.Version;
@@ -326,7 +326,7 @@ public sealed class SyncService
         catch (LocalFolderRefusedException ex)
         {
             _log.Warn("папка игры: " + ex.Message);
-            return Finish(new SyncResult(SyncOutcome.LocalLink, Message: TextLocalLink, Stats: stats));
+            return Finish(new SyncResult(SyncOutcome.LocalLink, Version: null, Text: TextLocalLink, Stats: stats));
         }
         catch (SyncRefusedException ex)
         {
@@ -335,12 +335,12 @@ public sealed class SyncService
             var text = ex.Message.StartsWith("Не хватает места", StringComparison.Ordinal)
                 ? ex.Message
                 : TextRefused;
-            return Finish(new SyncResult(SyncOutcome.Refused, Message: text, Stats: stats));
+            return Finish(new SyncResult(SyncOutcome.Refused, Version: null, Text: text, Stats: stats));
         }
         catch (StoreContractException ex)
         {
             _log.Warn("склад нарушил контракт: " + ex.Message);
-            return Finish(new SyncResult(SyncOutcome.Refused, Message: TextRefused, Stats: stats));
+            return Finish(new SyncResult(SyncOutcome.Refused, Version: null, Text: TextRefused, Stats: stats));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -350,7 +350,7 @@ public sealed class SyncService
             var text = ex.Message.StartsWith("Антивирус", StringComparison.Ordinal)
                 ? ex.Message
                 : "Не получилось записать файлы пака — закрой лаунчер и попробуй ещё раз";
-            return Finish(new SyncResult(SyncOutcome.Refused, Message: text, Stats: stats));
+            return Finish(new SyncResult(SyncOutcome.Refused, Version: null, Text: text, Stats: stats));
         }
     }
 
@@ -446,7 +446,7 @@ public sealed class SyncService
         {
             // Установленной версии нет — играть нечем.
             return Task.FromResult(new SyncResult(
-                SyncOutcome.StoreDownNoInstall, Message: TextStoreDown, Stats: stats));
+                SyncOutcome.StoreDownNoInstall, Version: null, Text: TextStoreDown, Stats: stats));
         }
         var disk = SyncExecutor.Snapshot(_paths, installed.Manifest, ct);
         stats.RehashMs = disk.RehashMs;

@@ -103,7 +103,7 @@ public sealed class SyncState
             // The version from the record is passed to Parse, so a manifest stored under one
             // version name cannot be accepted as another version.
             var pm = Manifest.Parse(mbytes, rec.Version);
-            return pm.Verdict == Verdict.Ok ? new InstalledVersion(rec, pm.Manifest, mbytes) : null;
+            return pm.Verdict == ContractVerdict.Ok ? new InstalledVersion(rec, pm.Manifest, mbytes) : null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -166,7 +166,7 @@ public sealed class SyncState
                 }
 
                 var pm = Manifest.Parse(mbytes, rec.Version);
-                if (pm.Verdict == Verdict.Ok)
+                if (pm.Verdict == ContractVerdict.Ok)
                 {
                     result.Add(pm.Manifest);
                 }
