@@ -90,6 +90,8 @@ public sealed record LauncherServices(
             ClientIds: ids,
             Layout: layout,
             Overrides: Core.Overrides.OverridesFile.Load(Core.Overrides.OverridesFile.DefaultPath()),
+            SettingsPath: Core.Settings.LauncherSettingsFile.DefaultPath(),
+            LauncherHome: Core.Settings.GameDirChoice.DefaultLauncherHome(),
             Memory: memory,
             LockedElsewhere: lockedElsewhere,
             Probe: Core.Game.SystemProcessProbe.Instance,

@@ -82,19 +82,19 @@ public static class Program
         GameGuard? guard = null;
         // Stays unavailable when the root is not ready, because no guard is created to claim
         // anything.
-        var lockState = LauncherLockState.ContentionUnavailable;
+        var lockState = LauncherLockState.Failed;
         var decision = StartupGate.Decide(
-            continueLaunch: () => (single = SingleInstance.TryAcquire("Local\\Melrotec.Launcher", signal)) is not null,
-            claimLock: () =>
+            acquireMutex: () => (single = SingleInstance.TryAcquire("Local\\Melrotec.Launcher", signal)) is not null,
+            acquireLock: () =>
             {
                 // Without a root there is no folder to lock, so the claim counts as granted.
                 if (!state.RootReady) return true;
                 guard = new GameGuard(layout, SystemProcessProbe.Instance, log);
                 lockState = guard.AcquireLauncherLock();
                 // The lock held by another launcher is the only state that refuses the claim.
-                return lockState != LauncherLockState.ContentionOk;
+                return lockState != LauncherLockState.HeldElsewhere;
             },
-            signalSingle: signal.Signal,
+            signal: signal.Signal,
             syncOnly: syncOnly);
         // Both may be null here; disposing at the end of Main releases the instance name and the
         // folder lock.
@@ -103,7 +103,7 @@ public static class Program
         {
             // Nothing was written to the report yet, so a second copy leaves the running
             // instance's report alone.
-            if (decision == StartupDecision.AlreadyRunning)
+            if (decision == StartupDecision.SecondInstance)
             {
                 log.Warn("лаунчер уже запущен — второй экземпляр " +
                     (syncOnly ? "выходит (--sync-only)" : "попросил первый показать окно и выходит"));
@@ -134,7 +134,7 @@ public static class Program
 
             // Hand-down means another launcher holds the folder lock: this run keeps no guard and
             // writes a detached report.
-            var handedOff = decision == StartupDecision.HandLockDown;
+            var handedOff = decision == StartupDecision.LockedElsewhere;
 
             // The startup context for the window: where the exe really runs (Env) and
             // where the game sits (Layout/LayoutState).
@@ -178,7 +178,7 @@ public static class Program
     public static RunReport ReportFor(GameLayout layout, Core.Game.LayoutState state, StartupDecision decision)
     {
         // Either case keeps this run from writing into a log folder it does not own.
-        if (!state.RootReady || decision == StartupDecision.HandLockDown) return RunReport.Detached();
+        if (!state.RootReady || decision == StartupDecision.LockedElsewhere) return RunReport.Detached();
         return new RunReport(layout.Logs);
     }
 

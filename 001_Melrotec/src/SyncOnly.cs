@@ -76,7 +76,7 @@ public static class SyncOnly
             var game = guard.Check();
             Set(boot, "GAME_GUARD", GameGuard.ReportValue(game));
             // Only a running game refuses; any other guard state lets the sync go on.
-            if (game == GameGuardState.Playing)
+            if (game == GameGuardState.GameRunning)
             {
                 boot.Log.Warn("--sync-only: игра ещё запущена — синхронизации и подготовки нет");
                 return 1;
@@ -105,7 +105,8 @@ public static class SyncOnly
         // The refresh callback lets the sync renew an expired token through the same session
         // service.
         var result = await sync.RunAsync(outcome.Session.AccessToken, SyncService.RefreshVia(sessions)).ConfigureAwait(false);
-        return await AfterSyncAsync(boot, result.Outcome, services.Memory ?? GcPhysicalMemory.Instance).ConfigureAwait(false);
+        return await AfterSyncAsync(boot, result.Outcome, services.Memory ?? GcPhysicalMemory.Instance,
+            updated: result.Stats.ObjectsDownloaded + result.Stats.ToolsDownloaded + result.Stats.Deleted.Count > 0).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -113,18 +114,18 @@ public static class SyncOnly
     /// 2 = sign-in required, 1 = everything else.
     /// </summary>
     public static async Task<int> AfterSyncAsync(
-        StartupState boot, SyncOutcome outcome, IPhysicalMemory memory, string? settingsPath = null)
+        StartupState boot, SyncOutcome outcome, IPhysicalMemory memory, string? settingsPath = null, bool updated = false)
     {
         // Unchanged files still get prepared, because the memory setting may have changed since
         // the last run.
-        if (outcome is SyncOutcome.Updated or SyncOutcome.Unchanged)
+        if (outcome is SyncOutcome.Ok)
             await PrepareAsync(boot, memory, settingsPath).ConfigureAwait(false);
 
         switch (outcome)
         {
-            case SyncOutcome.Updated:
+            case SyncOutcome.Ok when updated:
                 return 0;
-            case SyncOutcome.ReloginRequired:
+            case SyncOutcome.Relogin:
                 Set(boot, "SESSION", "RELOGIN");
                 return 2;
             default:

@@ -72,8 +72,8 @@ public partial class LoginViewModel(
             case AuthStatus.Ok when result.Session is { } session:
                 onSignedIn(session);
                 break;
-            case AuthStatus.BadInput: Error = TextEmpty; break;
-            case AuthStatus.Invalid: Error = TextInvalid; break;
+            case AuthStatus.EmptyInput: Error = TextEmpty; break;
+            case AuthStatus.InvalidCredentials: Error = TextInvalid; break;
             case AuthStatus.RateLimited: Error = TextRateLimited; break;
             default: Error = TextUnavailable; break;
         }

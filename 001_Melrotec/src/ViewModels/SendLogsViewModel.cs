@@ -103,7 +103,7 @@ public sealed partial class SendLogsViewModel : ObservableObject
             // Упаковка/сеть не должны убивать окно — тихий «не готово» хуже явного отказа.
             _log?.Invoke($"посылка логов: сбой {ex.GetType().Name}");
             result = new LogSendResult(
-                LogsResult.FailedNetwork, null, "Сервер логов недоступен — попробуй позже", 0, 0, 0);
+                LogsResult.Down, null, "Сервер логов недоступен — попробуй позже", 0, 0, 0);
         }
 
         ResultText = result.Text;

@@ -47,6 +47,9 @@ public partial class MainWindow : Window, IGameWindow
         }
     }
 
+    /// <summary>Спрятать окно на время игры.</summary>
+    public Task HideAsync() => Dispatcher.UIThread.InvokeAsync(Hide).GetTask();
+
     /// <summary>Показать окно и забрать фокус.</summary>
     public Task ShowAsync() => Dispatcher.UIThread.InvokeAsync(() =>
     {

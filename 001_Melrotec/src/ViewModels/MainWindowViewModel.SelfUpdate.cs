@@ -1,0 +1,6 @@
+namespace Melrotec.ViewModels;
+
+public sealed partial class MainWindowViewModel
+{
+    private Task RunSelfUpdateAsync() => Task.CompletedTask;
+}

@@ -1,0 +1,172 @@
+using System.Diagnostics;
+using System.Globalization;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Melrotec.Core;
+using Melrotec.Core.Auth;
+using Melrotec.Core.Game;
+using Melrotec.Core.Memory;
+using Melrotec.Core.Settings;
+
+namespace Melrotec.ViewModels;
+
+/// <summary>
+/// The window: the startup stage (self-update, session check), then one screen at a time — login,
+/// main, too-old or blocked — and the send-logs overlay above them.
+/// </summary>
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+    public const string TextCheckingSession = "Проверяю вход…";
+
+    private readonly StartupState _boot;
+    private readonly LauncherServices _services;
+    private readonly SessionService _sessions;
+    private Session? _session;
+    private bool _closeAfterGame;
+
+    public MainWindowViewModel(StartupState boot, LauncherServices services)
+    {
+        _boot = boot;
+        _services = services;
+        _sessions = new SessionService(services.Store, services.Drasl, services.Log, services.ClientIds);
+        WarningText = services.Overrides?.BannerText;
+        Dispatcher.UIThread.Post(() => _ = StartAsync());
+    }
+
+    [ObservableProperty] public partial object? CurrentView { get; private set; }
+    [ObservableProperty] public partial bool IsStageOnScreen { get; private set; } = true;
+    [ObservableProperty] public partial string? StartupStatus { get; private set; }
+    [ObservableProperty] public partial double StartupProgress { get; private set; }
+    [ObservableProperty] public partial string? WarningText { get; private set; }
+    [ObservableProperty] public partial string? UpdateBannerText { get; private set; }
+    [ObservableProperty] public partial bool IsSendLogsOpen { get; private set; }
+    [ObservableProperty] public partial SendLogsViewModel? SendLogs { get; private set; }
+
+    /// <summary>The window, set by the view; the game run hides and shows it.</summary>
+    public IGameWindow? GameWindow { get; set; }
+
+    /// <summary>The window's folder picker, set by the view; null when cancelled.</summary>
+    public Func<Task<string?>>? PickFolder { get; set; }
+
+    /// <summary>Closes the window, set by the view.</summary>
+    public Action? CloseAfterGame { get; set; }
+
+    /// <summary>True while the game runs.</summary>
+    public bool GameLive { get; private set; }
+
+    /// <summary>Closing the window while the game runs only hides it; shutting down still closes.</summary>
+    public static bool HideInsteadOfClose(bool gameLive, WindowCloseReason reason) =>
+        gameLive && reason == WindowCloseReason.WindowClosing;
+
+    /// <summary>The person closed the window during the game: the launcher closes once the game ends.</summary>
+    public void OnCloseDuringGame() => _closeAfterGame = true;
+
+    public void OnWindowActivated() => (CurrentView as MainViewModel)?.OnWindowActivated();
+
+    private async Task StartAsync()
+    {
+        if (_boot.LockedElsewhere)
+        {
+            IsStageOnScreen = false;
+            Show(new BlockedViewModel(() => CloseAfterGame?.Invoke()), "LOCKED_ELSEWHERE");
+            return;
+        }
+
+        await RunSelfUpdateAsync();
+
+        StartupStatus = TextCheckingSession;
+        SessionOutcome outcome;
+        try
+        {
+            outcome = await _sessions.EnsureSessionAsync();
+        }
+        catch (Exception e)
+        {
+            _boot.Log.Error("проверка входа при старте упала", e);
+            outcome = new SessionOutcome(SessionStatus.Unavailable, null!, null!, 0, null!);
+        }
+        Set("SESSION", outcome.ReportValue);
+        Set("AUTH_ROOT_HTTP", outcome.ApiRootHttp.ToString(CultureInfo.InvariantCulture));
+        StartupProgress = 100;
+        IsStageOnScreen = false;
+
+        if (outcome.CanPlay)
+            ShowMain(outcome.Session);
+        else
+            ShowLogin(outcome.Session?.Login ?? outcome.Login, outcome.Status switch
+            {
+                SessionStatus.Relogin => LoginViewModel.TextRelogin,
+                SessionStatus.Unavailable => LoginViewModel.TextUnavailable,
+                _ => null,
+            });
+    }
+
+    private void ShowLogin(string? login = null, string? notice = null) =>
+        Show(new LoginViewModel(_sessions.AuthenticateAsync, OnSignedIn, login, notice), "LOGIN");
+
+    private void OnSignedIn(Session session)
+    {
+        _sessions.Remember(session);
+        Set("SESSION", "AUTHENTICATED");
+        ShowMain(session);
+    }
+
+    private void ShowMain(Session session)
+    {
+        _session = session;
+        Show(new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty), "MAIN");
+    }
+
+    private void ShowTooOld() => Show(new TooOldViewModel(Options()), "TOO_OLD");
+
+    private void Show(object view, string screen)
+    {
+        CurrentView = view;
+        Set("UI_SCREEN", screen);
+    }
+
+    /// <summary>What the main and too-old screens are built from.</summary>
+    private MainScreenOptions Options()
+    {
+        var root = _services.Layout?.Root;
+        var ram = (_services.Memory ?? GcPhysicalMemory.Instance).TotalBytes();
+        return new MainScreenOptions(
+            GameRoot: root,
+            OpenPath: OpenPath,
+            Memory: MemoryPlan.ForBytes(ram, LauncherSettingsFile.Load(SettingsPath).MemoryGb),
+            Settings: (forgetLogin, close) => new SettingsViewModel(ram, SettingsPath, root, close, forgetLogin),
+            GameRunningNow: () => _boot.Guard?.Check() == GameGuardState.GameRunning,
+            OnTooOld: ShowTooOld,
+            SendLogsBuilt: LauncherFeatures.SendLogs,
+            Report: Set,
+            ServerStatusBuilt: LauncherFeatures.ServerStatus,
+            NewsBuilt: LauncherFeatures.News,
+            SkinBuilt: LauncherFeatures.Skin,
+            Clock: () => DateTimeOffset.Now);
+    }
+
+    private string SettingsPath => _services.SettingsPath ?? LauncherSettingsFile.DefaultPath();
+
+    /// <summary>Opens a folder or a link with the system's opener.</summary>
+    public static void OpenPath(string path)
+    {
+        try
+        {
+            if (OperatingSystem.IsWindows())
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+            else
+                Process.Start(new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", [path]))?.Dispose();
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            // No opener on this machine: nothing opens, the launcher goes on.
+        }
+    }
+
+    private void Set(string key, string value)
+    {
+        try { _boot.Report.Set(key, value); }
+        catch (ArgumentException e) { _boot.Log.Error("отчёт last-run отказал ключу " + key, e); }
+    }
+}

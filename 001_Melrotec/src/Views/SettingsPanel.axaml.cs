@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Melrotec.Views;
+
+public partial class SettingsPanel : UserControl
+{
+    public SettingsPanel() => InitializeComponent();
+}
