@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
+using Melrotec.Core.Game;
 
 namespace Melrotec.ViewModels;
 
@@ -11,12 +12,20 @@ public sealed partial class MainViewModel : BottomBarViewModel
 {
     private readonly ICommand _forgetLogin;
 
-    public MainViewModel(MainScreenOptions options, string nickname, Action? forgetLogin = null)
+    public MainViewModel(MainScreenOptions options, string nickname, Action? forgetLogin = null,
+        Func<Task<string?>>? chooseFolder = null, string? folderError = null,
+        Func<IProgress<PlayProgress>, CancellationToken, Task<PlayResult>>? play = null)
         : base(options)
     {
         Nickname = nickname;
         _forgetLogin = new RelayCommand(() => forgetLogin?.Invoke());
+        _chooseFolder = chooseFolder;
+        FolderError = folderError;
+        _play = play;
     }
+
+    private readonly Func<Task<string?>>? _chooseFolder;
+    private readonly Func<IProgress<PlayProgress>, CancellationToken, Task<PlayResult>>? _play;
 
     public string Nickname { get; }
 

@@ -115,7 +115,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private void ShowMain(Session session)
     {
         _session = session;
-        Show(new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty), "MAIN");
+        Show(new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty,
+            forgetLogin: ForgetLogin, chooseFolder: ChooseFolderAsync, folderError: _services.LayoutError), "MAIN");
     }
 
     private void ShowTooOld() => Show(new TooOldViewModel(Options()), "TOO_OLD");
@@ -135,16 +136,39 @@ public sealed partial class MainWindowViewModel : ObservableObject
             GameRoot: root,
             OpenPath: OpenPath,
             Memory: MemoryPlan.ForBytes(ram, LauncherSettingsFile.Load(SettingsPath).MemoryGb),
-            Settings: (forgetLogin, close) => new SettingsViewModel(ram, SettingsPath, root, close, forgetLogin),
+            Settings: (forgetLogin, close) => NewSettings(ram, root, forgetLogin, close),
             GameRunningNow: () => _boot.Guard?.Check() == GameGuardState.GameRunning,
+            StartTimer: StartTimer,
             OnTooOld: ShowTooOld,
+            OpenSendLogs: OpenSendLogs,
             SendLogsBuilt: LauncherFeatures.SendLogs,
+            PingServer: _services.StatusPing,
+            StartStatusTimer: StartTimer,
             Report: Set,
             ServerStatusBuilt: LauncherFeatures.ServerStatus,
             NewsBuilt: LauncherFeatures.News,
+            LoadNews: _services.NewsLoader is { } news ? () => news(CancellationToken.None) : null,
             SkinBuilt: LauncherFeatures.Skin,
+            LoadSkin: _services.SkinLoader is { } skin && _session?.ProfileId is { } id ? ct => skin(id, ct) : null,
             Clock: () => DateTimeOffset.Now);
     }
+
+    /// <summary>A timer on the window's thread; disposing it stops it.</summary>
+    private static IDisposable StartTimer(TimeSpan period, Action tick)
+    {
+        var timer = new DispatcherTimer { Interval = period };
+        timer.Tick += (_, _) => tick();
+        timer.Start();
+        return new TimerStop(timer);
+    }
+
+    private sealed class TimerStop(DispatcherTimer timer) : IDisposable
+    {
+        public void Dispose() => timer.Stop();
+    }
+
+    /// <summary>True while «Играть» runs: the game folder can't be changed then.</summary>
+    public bool PlayBusy { get; private set; }
 
     private string SettingsPath => _services.SettingsPath ?? LauncherSettingsFile.DefaultPath();
 

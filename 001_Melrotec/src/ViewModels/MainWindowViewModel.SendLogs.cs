@@ -1,0 +1,8 @@
+namespace Melrotec.ViewModels;
+
+public sealed partial class MainWindowViewModel
+{
+    private void OpenSendLogs()
+    {
+    }
+}
