@@ -14,9 +14,10 @@ public sealed partial class MainViewModel : BottomBarViewModel
 
     public MainViewModel(MainScreenOptions options, string nickname, Action? forgetLogin = null,
         Func<Task<string?>>? chooseFolder = null, string? folderError = null,
-        Func<IProgress<PlayProgress>, CancellationToken, Task<PlayResult>>? play = null)
+        Func<IProgress<PlayProgress>, CancellationToken, Task<PlayResult>>? play = null, Action? needsLogin = null)
         : base(options)
     {
+        _needsLogin = needsLogin;
         Nickname = nickname;
         _forgetLogin = new RelayCommand(() => forgetLogin?.Invoke());
         _chooseFolder = chooseFolder;
@@ -26,6 +27,7 @@ public sealed partial class MainViewModel : BottomBarViewModel
 
     private readonly Func<Task<string?>>? _chooseFolder;
     private readonly Func<IProgress<PlayProgress>, CancellationToken, Task<PlayResult>>? _play;
+    private readonly Action? _needsLogin;
 
     public string Nickname { get; }
 

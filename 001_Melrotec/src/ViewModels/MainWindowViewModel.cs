@@ -115,8 +115,50 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private void ShowMain(Session session)
     {
         _session = session;
-        Show(new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty,
-            forgetLogin: ForgetLogin, chooseFolder: ChooseFolderAsync, folderError: _services.LayoutError), "MAIN");
+        var main = new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty,
+            forgetLogin: ForgetLogin, chooseFolder: ChooseFolderAsync, folderError: _services.LayoutError,
+            play: _services.Layout is null ? null : PlayAsync,
+            needsLogin: () => ShowLogin(_session?.Login, LoginViewModel.TextRelogin));
+        Show(main, "MAIN");
+        // --autoplay: the first main screen with a session plays by itself.
+        if (_boot.Autoplay && !_autoplayed)
+        {
+            _autoplayed = true;
+            main.PlayCommand.Execute(null);
+        }
+    }
+
+    private bool _autoplayed;
+
+    /// <summary>One «Играть» through GameRunner with the launcher's own steps.</summary>
+    private async Task<PlayResult> PlayAsync(IProgress<PlayProgress> progress, CancellationToken ct)
+    {
+        var layout = _services.Layout!;
+        using var steps = new PlaySteps(_services, _sessions, layout);
+        var runner = new GameRunner(layout, steps, GameWindow!, _boot.Log, _boot.Report,
+            PlaySteps.ServerPort(_services.Overrides), guard: _services.Guard);
+        PlayBusy = true;
+        try
+        {
+            return await runner.RunAsync(new LiveProgress(this, progress), ct);
+        }
+        finally
+        {
+            PlayBusy = false;
+            GameLive = false;
+            if (_closeAfterGame)
+                CloseAfterGame?.Invoke();
+        }
+    }
+
+    /// <summary>Marks the game live, on the reporting thread, before the window hides.</summary>
+    private sealed class LiveProgress(MainWindowViewModel owner, IProgress<PlayProgress> to) : IProgress<PlayProgress>
+    {
+        public void Report(PlayProgress value)
+        {
+            owner.GameLive = value.Stage is PlayStage.Launch or PlayStage.Running;
+            to.Report(value);
+        }
     }
 
     private void ShowTooOld() => Show(new TooOldViewModel(Options()), "TOO_OLD");
