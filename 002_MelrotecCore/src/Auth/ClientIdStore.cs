@@ -16,7 +16,7 @@ public sealed partial class ClientIdStore {
 
     /// Default location: a folder under %APPDATA%.
     public static string DefaultDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "Melrotec");
 
     /// Full path of the *client.id* file.

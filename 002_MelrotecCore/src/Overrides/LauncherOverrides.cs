@@ -75,7 +75,7 @@ public static class OverridesFile
 
     public static string DefaultPath()
     {
-        string appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         return Path.Combine(appdata, "Melrotec", FileName);
     }
 

@@ -28,7 +28,7 @@ public static class GameDirChoice
     /// Default root = <c>%LOCALAPPDATA%\Melrotec</c>.
     /// </remarks>
     public static string DefaultLauncherHome() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), GameFolderName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), GameFolderName);
 
     public static GameDirVerdict Validate(string picked, string launcherHome)
     {

@@ -14,7 +14,7 @@ public static class LauncherSettingsFile
     public const int MaxMemoryGb = 1024;
 
     public static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Melrotec", FileName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Melrotec", FileName);
 
     /// <summary>A missing or unreadable file yields the defaults.</summary>
     public static LauncherSettings Load(string path) =>
