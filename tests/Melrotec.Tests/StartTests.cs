@@ -1,0 +1,102 @@
+using System.Net;
+using System.Text;
+using Melrotec.Core;
+using Melrotec.Core.Auth;
+using Melrotec.Core.Game;
+using Melrotec.Core.Log;
+using Melrotec.Platform;
+using Melrotec.ViewModels;
+
+namespace Melrotec.Tests;
+
+public class StartTests
+{
+    /// <summary>The auth server's authenticate: one account, steve / right.</summary>
+    private sealed class AuthServer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = await request.Content!.ReadAsStringAsync(ct);
+            if (!body.Contains("\"password\":\"right\""))
+                return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            return new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent(
+                    "{\"accessToken\":\"tok\",\"clientToken\":\"c\",\"selectedProfile\":{\"id\":\"0123\",\"name\":\"Steve\"}}",
+                    Encoding.UTF8, "application/json"),
+            };
+        }
+    }
+
+    [Fact]
+    public async Task Sign_in_shows_its_texts_and_a_right_password_signs_in()
+    {
+        var sessions = new SessionService(new MemoryStore(),
+            new DraslClient(new HttpClient(new AuthServer()), () => "c", delay: (_, _) => Task.CompletedTask));
+        Session? signedIn = null;
+        var login = new LoginViewModel(sessions.AuthenticateAsync, s => signedIn = s);
+
+        await login.SignInCommand.ExecuteAsync(null);
+        Assert.Equal(LoginViewModel.TextEmpty, login.Error);
+
+        login.Login = "steve";
+        login.Password = "wrong";
+        await login.SignInCommand.ExecuteAsync(null);
+        Assert.Equal(LoginViewModel.TextInvalid, login.Error);
+        Assert.Equal(string.Empty, login.Password);
+
+        login.Password = "right";
+        await login.SignInCommand.ExecuteAsync(null);
+        Assert.Null(login.Error);
+        Assert.Equal("Steve", signedIn?.ProfileName);
+        Assert.Equal("tok", signedIn?.AccessToken);
+    }
+
+    private sealed class MemoryStore : ISessionStore
+    {
+        private Session? _s;
+        public Session? Load() => _s;
+        public void Save(Session session) => _s = session;
+        public void Forget() => _s = null;
+    }
+
+    [Fact]
+    public async Task A_second_copy_asks_the_running_one_to_show_its_window()
+    {
+        var name = "Local\\Melrotec.Test." + Guid.NewGuid().ToString("N");
+        var signal = InstanceSignals.ForThisMachine();
+        using var first = SingleInstance.TryAcquire(name, signal)!;
+        var shown = new TaskCompletionSource();
+        first.ShowRequested += () => shown.TrySetResult();
+        first.StartListening();
+
+        // The second copy runs the same gate as Program.Main, on its own thread (a named mutex is
+        // owned per thread).
+        var decision = await Task.Run(() => StartupGate.Decide(
+            acquireMutex: () => SingleInstance.TryAcquire(name, signal) is not null,
+            acquireLock: () => true,
+            signal: signal.Signal,
+            syncOnly: false));
+
+        Assert.Equal(StartupDecision.SecondInstance, decision);
+        Assert.Equal(0, Program.SecondInstanceExitCode(syncOnly: false));
+        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(1, first.ShowSignals);
+    }
+
+    [Fact]
+    public void A_folder_locked_by_another_launcher_gives_the_blocked_screen()
+    {
+        using var dir = new TempDir();
+        var layout = new GameLayout(dir.Path);
+        using var other = new GameGuard(layout, SystemProcessProbe.Instance, LauncherLog.None);
+        other.AcquireLauncherLock();
+
+        using var guard = new GameGuard(layout, SystemProcessProbe.Instance, LauncherLog.None);
+        var decision = StartupGate.Decide(() => true,
+            () => guard.AcquireLauncherLock() != LauncherLockState.HeldElsewhere, () => { }, false);
+
+        Assert.Equal(StartupDecision.LockedElsewhere, decision);
+        Assert.Null(Program.ReportFor(layout, new LayoutState(true, true, null), decision).FilePath);
+    }
+}
