@@ -3,6 +3,7 @@ using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Melrotec.Core;
 using Melrotec.Core.Auth;
 using Melrotec.Core.Game;
@@ -137,14 +138,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         using var steps = new PlaySteps(_services, _sessions, layout);
         var runner = new GameRunner(layout, steps, GameWindow!, _boot.Log, _boot.Report,
             PlaySteps.ServerPort(_services.Overrides), guard: _services.Guard);
-        PlayBusy = true;
+        SetPlayBusy(true);
         try
         {
             return await runner.RunAsync(new LiveProgress(this, progress), ct);
         }
         finally
         {
-            PlayBusy = false;
+            SetPlayBusy(false);
             GameLive = false;
             if (_closeAfterGame)
                 CloseAfterGame?.Invoke();
@@ -161,7 +162,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private void ShowTooOld() => Show(new TooOldViewModel(Options()), "TOO_OLD");
+    private void ShowTooOld() => Show(new TooOldViewModel(Options(), new RelayCommand(ForgetLogin)), "TOO_OLD");
 
     private void Show(object view, string screen)
     {
@@ -211,6 +212,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>True while «Играть» runs: the game folder can't be changed then.</summary>
     public bool PlayBusy { get; private set; }
+
+    private void SetPlayBusy(bool busy)
+    {
+        PlayBusy = busy;
+        (CurrentView as BottomBarViewModel)?.Settings?.RefreshFolderLock();
+    }
 
     private string SettingsPath => _services.SettingsPath ?? LauncherSettingsFile.DefaultPath();
 
