@@ -23,6 +23,7 @@ public sealed partial class MainViewModel : BottomBarViewModel
         _chooseFolder = chooseFolder;
         FolderError = folderError;
         _play = play;
+        StartSidebar();
     }
 
     private readonly Func<Task<string?>>? _chooseFolder;
@@ -39,7 +40,5 @@ public sealed partial class MainViewModel : BottomBarViewModel
     protected override ICommand ForgetLoginForSettings => _forgetLogin;
 
     /// <summary>The window came to the front.</summary>
-    public void OnWindowActivated()
-    {
-    }
+    public void OnWindowActivated() => OnActivatedSidebar();
 }
