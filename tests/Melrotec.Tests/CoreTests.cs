@@ -15,6 +15,16 @@ public sealed class TempDir : IDisposable
     public string Path { get; } = Directory.CreateTempSubdirectory("melrotec-test-").FullName;
 
     public void Dispose() => Directory.Delete(Path, recursive: true);
+
+    /// <summary>A loopback port nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 }
 
 public class GameLayoutTests
@@ -187,10 +197,7 @@ public class LoopbackRealmsTrapTests
     [Fact]
     public async Task The_trap_counts_connections_and_a_taken_port_is_busy()
     {
-        var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TempDir.FreePort();
 
         using var trap = LoopbackRealmsTrap.Start(port);
         Assert.Equal(RealmsGuardState.Trap, trap.State);

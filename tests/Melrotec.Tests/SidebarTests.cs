@@ -53,10 +53,7 @@ public sealed class SidebarTests
     [Fact]
     public async Task Status_PingFailure_ShowsOffline()
     {
-        var closed = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        var port = TempDir.FreePort();
 
         var vm = Main(new MainScreenOptions(PingServer: new ServerListPing("127.0.0.1", port).PingAsync));
         await Until(() => _report.Get("SLP_ONLINE") != null);

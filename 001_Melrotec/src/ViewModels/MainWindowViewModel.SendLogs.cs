@@ -1,8 +1,6 @@
 using System.Globalization;
 using Melrotec.Core;
 using Melrotec.Core.Logs;
-using Melrotec.Core.Memory;
-using Melrotec.Core.Settings;
 using Melrotec.Core.Sync;
 
 namespace Melrotec.ViewModels;
@@ -37,8 +35,8 @@ public sealed partial class MainWindowViewModel
     /// <summary>What the bundle is built from: only the files shown for consent go in.</summary>
     private LogBundleInput BundleInput(string root, IReadOnlyList<string> files, DateTimeOffset now)
     {
-        var ram = (_services.Memory ?? GcPhysicalMemory.Instance).TotalBytes();
-        var memory = MemoryPlan.ForBytes(ram, LauncherSettingsFile.Load(SettingsPath).MemoryGb);
+        var ram = Ram();
+        var memory = MemoryNow(ram);
         return new LogBundleInput(root, _session?.AccessToken ?? string.Empty, LauncherInfo.Version,
             ram is null ? null : memory.RamGb, memory.MaxRamMb.ToString(CultureInfo.InvariantCulture), now, files);
     }

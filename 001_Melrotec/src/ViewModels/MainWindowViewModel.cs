@@ -174,14 +174,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private MainScreenOptions Options()
     {
         var root = _services.Layout?.Root;
-        var ram = (_services.Memory ?? GcPhysicalMemory.Instance).TotalBytes();
+        var ram = Ram();
         return new MainScreenOptions(
             GameRoot: root,
             OpenPath: OpenPath,
-            Memory: MemoryPlan.ForBytes(ram, LauncherSettingsFile.Load(SettingsPath).MemoryGb),
+            Memory: MemoryNow(ram),
             Settings: (forgetLogin, close) => NewSettings(ram, root, forgetLogin, close),
-            GameRunningNow: () => _boot.Guard?.Check() == GameGuardState.GameRunning,
-            StartTimer: StartTimer,
             OnTooOld: ShowTooOld,
             OpenSendLogs: OpenSendLogs,
             SendLogsBuilt: LauncherFeatures.SendLogs,
@@ -218,6 +216,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PlayBusy = busy;
         (CurrentView as BottomBarViewModel)?.Settings?.RefreshFolderLock();
     }
+
+    private ulong? Ram() => (_services.Memory ?? GcPhysicalMemory.Instance).TotalBytes();
+
+    /// <summary>The memory plan for this PC and the choice saved in settings.json.</summary>
+    private MemoryChoice MemoryNow(ulong? ram) =>
+        MemoryPlan.ForBytes(ram, LauncherSettingsFile.Load(SettingsPath).MemoryGb);
 
     private string SettingsPath => _services.SettingsPath ?? LauncherSettingsFile.DefaultPath();
 
