@@ -17,7 +17,7 @@ public class PlayStepsTests
     }
 
     /// <summary>An auth server that does not answer.</summary>
-    private sealed class DownHandler : HttpMessageHandler
+    internal sealed class DownHandler : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             throw new HttpRequestException("down");

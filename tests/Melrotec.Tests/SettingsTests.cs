@@ -140,7 +140,7 @@ public sealed class SettingsTests : IDisposable
         var session = new Session("token", "client", "id", "Steve", "steve", DateTimeOffset.UnixEpoch);
         _store.Save(session);
         typeof(MainWindowViewModel).GetMethod("ShowMain", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(window, [session]);
+            .Invoke(window, [session, DraslDownRow.NotThisBranch]);
         return Assert.IsType<MainViewModel>(window.CurrentView);
     }
 

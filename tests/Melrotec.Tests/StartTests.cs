@@ -1,9 +1,13 @@
 using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using Melrotec.Core;
 using Melrotec.Core.Auth;
+using Melrotec.Core.Errors;
 using Melrotec.Core.Game;
 using Melrotec.Core.Log;
+using Melrotec.Core.Status;
 using Melrotec.Platform;
 using Melrotec.ViewModels;
 
@@ -50,6 +54,54 @@ public class StartTests
         Assert.Null(login.Error);
         Assert.Equal("Steve", signedIn?.ProfileName);
         Assert.Equal("tok", signedIn?.AccessToken);
+    }
+
+    [Fact]
+    public async Task With_the_sign_in_server_down_a_saved_session_opens_the_main_screen()
+    {
+        using var dir = new TempDir();
+        var layout = new GameLayout(Path.Combine(dir.Path, "root"));
+        layout.Ensure();
+
+        // Nothing installed: the main screen says so, without log buttons.
+        var (broken, _) = await StartDown(layout);
+        Assert.Equal("Вход временно недоступен — попробуй позже", broken.ErrorText);
+        Assert.False(broken.ShowLogActions);
+
+        // The installed pack is whole and the game server is off: «Играть» will run it.
+        Directory.CreateDirectory(Path.Combine(layout.Instance, "mods"));
+        File.WriteAllText(Path.Combine(layout.Instance, "mods", "a.jar"), "mod");
+        var sha = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("mod")));
+        var manifest = Encoding.UTF8.GetBytes("{\"schema\":1,\"version\":\"20261201-1200-gabcdef0\",\"minecraft\":\"1.21.1\","
+            + "\"neoforge\":\"21.1.242\",\"objects\":\"/pack/objects/\",\"files\":[{\"path\":\"mods/a.jar\","
+            + "\"sha256\":\"" + sha + "\",\"size\":3,\"mode\":\"pack\"}]}");
+        File.WriteAllBytes(Path.Combine(layout.State, "manifest-20261201-1200-gabcdef0.json"), manifest);
+        File.WriteAllText(Path.Combine(layout.State, "installed.json"), "{\"version\":\"20261201-1200-gabcdef0\","
+            + "\"manifest_sha256\":\"" + Convert.ToHexStringLower(SHA256.HashData(manifest)) + "\",\"installed_at\":\"2026-12-01T12:00:00Z\"}");
+
+        var (ready, report) = await StartDown(layout);
+        Assert.Equal(LauncherErrors.TextDraslDownReady, ready.ReadyText);
+        Assert.Null(ready.ErrorText);
+        Assert.True(ready.PlayCommand.CanExecute(null));
+        Assert.Equal("PLAY", report.Get("DRASL_DOWN_VERDICT"));
+    }
+
+    /// <summary>The window's own start with a saved session and a sign-in server that does not answer.</summary>
+    private static async Task<(MainViewModel, RunReport)> StartDown(GameLayout layout)
+    {
+        var store = new MemoryStore();
+        store.Save(new Session("token", "client", "uuid", "Steve", "steve", DateTimeOffset.UtcNow));
+        var report = RunReport.Detached();
+        var boot = new StartupState(default, layout, new LayoutState(true, true, null), LauncherLog.None, report);
+        var drasl = new DraslClient(new HttpClient(new PlayStepsTests.DownHandler()), () => "c",
+            delay: (_, _) => Task.CompletedTask);
+        var services = new LauncherServices(store, drasl, LauncherLog.None, report, null!, Layout: layout,
+            DraslDownProbe: new DraslDownProbe((_, _) => Task.FromResult(ServerStatus.Down),
+                (_, _, _, _, _, _, _) => Task.FromResult(PointerSeen.Same)));
+        var window = new MainWindowViewModel(boot, services);
+        await (Task)typeof(MainWindowViewModel).GetMethod("StartAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, null)!;
+        return (Assert.IsType<MainViewModel>(window.CurrentView), report);
     }
 
     private sealed class MemoryStore : ISessionStore

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Melrotec.Core.Auth;
 using Melrotec.Core.Errors;
 using Melrotec.Core.Game;
 
@@ -60,14 +61,32 @@ public sealed partial class MainViewModel
                 GuardMessage = result.Message;
                 break;
             case PlayOutcome.ExitedWithError or PlayOutcome.Failed:
-                ErrorText = result.Message;
-                if (result.ErrorCode is { } code)
-                {
-                    var error = LauncherErrors.Get(code, Options.SendLogsBuilt);
-                    ShowLogActions = error.ShowLogs;
-                    CanSendLogs = error.OffersSendLogs && Options.SendLogsBuilt;
-                }
+                ShowError(result.Message, result.ErrorCode);
                 break;
+        }
+    }
+
+    /// <summary>
+    /// The sign-in server did not answer at start: the row's text goes under «Играть» when the installed
+    /// version may run, else it is the error with the log buttons its code has.
+    /// </summary>
+    public void ShowDraslDown(DraslDownRow row)
+    {
+        var (message, code, allowPlay) = DraslDown.StartView(row);
+        if (allowPlay)
+            ReadyText = message;
+        else
+            ShowError(message, code);
+    }
+
+    private void ShowError(string? message, LauncherErrorCode? code)
+    {
+        ErrorText = message;
+        if (code is { } known)
+        {
+            var error = LauncherErrors.Get(known, Options.SendLogsBuilt);
+            ShowLogActions = error.ShowLogs;
+            CanSendLogs = error.OffersSendLogs && Options.SendLogsBuilt;
         }
     }
 

@@ -89,11 +89,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         Set("SESSION", outcome.ReportValue);
         Set("AUTH_ROOT_HTTP", outcome.ApiRootHttp.ToString(CultureInfo.InvariantCulture));
+        var down = await DraslDownAtStartAsync(outcome);
         StartupProgress = 100;
         IsStageOnScreen = false;
 
         if (outcome.CanPlay)
             ShowMain(outcome.Session);
+        else if (down is not (DraslDownRow.NotThisBranch or DraslDownRow.NoSession))
+            ShowMain(outcome.Session!, down);
         else
             ShowLogin(outcome.Session?.Login ?? outcome.Login, outcome.Status switch
             {
@@ -101,6 +104,22 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 SessionStatus.Unavailable => LoginViewModel.TextUnavailable,
                 _ => null,
             });
+    }
+
+    /// <summary>
+    /// The sign-in server does not answer and the token was not refused: the emergency branch's row, as
+    /// «Играть» collects it, recorded in the report.
+    /// </summary>
+    private async Task<DraslDownRow> DraslDownAtStartAsync(SessionOutcome outcome)
+    {
+        if (outcome.Status != SessionStatus.Unavailable || outcome.TokenRejected || _services.Layout is not { } layout)
+            return DraslDownRow.NotThisBranch;
+        var collected = await PlaySteps.CollectDraslDownAsync(_services, layout, outcome, CancellationToken.None);
+        Set("DRASL_DOWN_ROW", ((int)collected.Row).ToString(CultureInfo.InvariantCulture));
+        Set("DRASL_DOWN_VERDICT", DraslDown.ReportValue(collected.Row));
+        if (collected.Signal is { } signal)
+            Set("SLP_SECURE", Core.Status.ServerStatus.SecureReportValue(signal));
+        return collected.Row;
     }
 
     private void ShowLogin(string? login = null, string? notice = null) =>
@@ -113,13 +132,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ShowMain(session);
     }
 
-    private void ShowMain(Session session)
+    private void ShowMain(Session session, DraslDownRow down = DraslDownRow.NotThisBranch)
     {
         _session = session;
         var main = new MainViewModel(Options(), session.ProfileName ?? session.Login ?? string.Empty,
             forgetLogin: ForgetLogin, chooseFolder: ChooseFolderAsync, folderError: _services.LayoutError,
             play: _services.Layout is null ? null : PlayAsync,
             needsLogin: () => ShowLogin(_session?.Login, LoginViewModel.TextRelogin));
+        if (down != DraslDownRow.NotThisBranch)
+            main.ShowDraslDown(down);
         Show(main, "MAIN");
         // --autoplay: the first main screen with a session plays by itself.
         if (_boot.Autoplay && !_autoplayed)
