@@ -8,7 +8,8 @@ set -euo pipefail
 STUBS="$(cd "$(dirname "$0")" && pwd)"
 TLS=/var/lib/melrotec-stand/tls
 RUN=/tmp/melrotec-stand
-HOSTS=(auth.launcher.example pack-store.example logs.example launcher-site.example play.game-server.example mc-files.example)
+HOSTS=(auth.launcher.example pack-store.example logs.example launcher-site.example play.game-server.example mc-files.example
+    launcher-downloads.example)
 MARK="# melrotec-stand"
 
 if [ "$(id -u)" -ne 0 ]; then

@@ -1,8 +1,10 @@
 // Stand-in for the servers the launcher talks to, all on this machine: one HTTPS listener on 127.0.0.1:443
 // that routes by Host (auth.launcher.example — the Drasl sign-in server; pack-store.example — the pack store;
 // logs.example — the log receiver; launcher-site.example — the news site; mc-files.example — the game's file
-// distribution) and the game server's Server List Ping on 127.0.0.1:25565.
-// Arguments: --stubs <repo>/stubs, --cert/--key <PEM files>, --work <folder for received logs and pack objects>.
+// distribution; launcher-downloads.example — the launcher's self-update feed) and the game server's Server
+// List Ping on 127.0.0.1:25565.
+// Arguments: --stubs <repo>/stubs, --cert/--key <PEM files>, --work <folder for received logs, pack objects
+// and the self-update feed, launcher-feed/>.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Melrotec.Stand;
@@ -37,7 +39,8 @@ app.Use(async (ctx, next) =>
 
 AuthServer.Map(app, accounts, tokens, data);
 PackStore.Map(app, tokens, PackStore.Build(Path.Combine(stubs, "pack"), Path.Combine(work, "pack"), log));
-Sites.Map(app, tokens, data, Path.Combine(work, "received-logs"), Path.Combine(stubs, "game", "out", "client-1.21.1.jar"));
+Sites.Map(app, tokens, data, Path.Combine(work, "received-logs"), Path.Combine(stubs, "game", "out", "client-1.21.1.jar"),
+    Path.Combine(work, "launcher-feed"));
 
 log.LogInformation("стенд: данные {Stubs}, рабочая папка {Work}", stubs, work);
 app.Run();

@@ -1,8 +1,9 @@
-// Stand-in for three small hosts: the log receiver https://logs.example/launcher/logs (POST application/zip
+// Stand-in for four small hosts: the log receiver https://logs.example/launcher/logs (POST application/zip
 // with a Bearer token the sign-in stand-in issued; keeps the zip and answers a fresh JN-XXXX code), the
-// launcher site's news feed https://launcher-site.example/launcher/news.json (stubs/data/news.json), and the
+// launcher site's news feed https://launcher-site.example/launcher/news.json (stubs/data/news.json), the
 // game's file distribution https://mc-files.example/versions/1.21.1/ (the version JSON, made at start from
-// the client jar stand-in with its sha1 and size, and that jar).
+// the client jar stand-in with its sha1 and size, and that jar), and the launcher's self-update feed
+// https://launcher-downloads.example/launcher/ (the files vpk packed into the feed folder, by name).
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -14,6 +15,7 @@ public static class Sites
     public const string LogsHost = "logs.example";
     public const string SiteHost = "launcher-site.example";
     public const string FilesHost = "mc-files.example";
+    public const string DownloadsHost = "launcher-downloads.example";
 
     /// <summary>The receiver takes a bundle up to this size; the launcher packs at most 7.8 MB.</summary>
     public const long MaxZipBytes = 8_000_000;
@@ -21,9 +23,11 @@ public static class Sites
     /// <summary>Letters of a bundle code: digits 2–9 and capitals without I and O.</summary>
     private const string CodeLetters = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
 
-    public static void Map(WebApplication app, Tokens tokens, string dataDir, string logsDir, string clientJar)
+    public static void Map(WebApplication app, Tokens tokens, string dataDir, string logsDir, string clientJar,
+        string feedDir)
     {
         Directory.CreateDirectory(logsDir);
+        Directory.CreateDirectory(feedDir);
         var log = app.Logger;
 
         app.MapPost("/launcher/logs", async (HttpRequest req) =>
@@ -81,5 +85,12 @@ public static class Sites
             .RequireHost(FilesHost);
         app.MapGet("/versions/1.21.1/1.21.1.jar", () => Results.Bytes(jar, "application/java-archive"))
             .RequireHost(FilesHost);
+
+        // Read on each request, so versions packed while the stand runs are offered at once.
+        app.MapGet("/launcher/{file}", (string file) =>
+            Path.GetFileName(file) == file && File.Exists(Path.Combine(feedDir, file))
+                ? Results.File(Path.Combine(feedDir, file), "application/octet-stream", enableRangeProcessing: true)
+                : Results.NotFound())
+            .RequireHost(DownloadsHost);
     }
 }
