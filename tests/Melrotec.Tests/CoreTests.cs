@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using CmlLib.Core.Version;
+using Melrotec.Core.Auth;
 using Melrotec.Core.Contract;
 using Melrotec.Core.Game;
 using Melrotec.Core.Log;
@@ -25,6 +26,14 @@ public sealed class TempDir : IDisposable
         probe.Stop();
         return port;
     }
+}
+
+/// <summary>A session store in memory, holding the session given, if any.</summary>
+public sealed class MemoryStore(Session? saved = null) : ISessionStore
+{
+    public Session? Load() => saved;
+    public void Save(Session session) => saved = session;
+    public void Forget() => saved = null;
 }
 
 public class GameLayoutTests

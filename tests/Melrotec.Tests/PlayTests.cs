@@ -9,13 +9,6 @@ namespace Melrotec.Tests;
 
 public class PlayStepsTests
 {
-    private sealed class MemoryStore(Session? saved) : ISessionStore
-    {
-        public Session? Load() => saved;
-        public void Save(Session session) => saved = session;
-        public void Forget() => saved = null;
-    }
-
     /// <summary>An auth server that does not answer.</summary>
     internal sealed class DownHandler : HttpMessageHandler
     {

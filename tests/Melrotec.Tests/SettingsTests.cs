@@ -154,12 +154,4 @@ public sealed class SettingsTests : IDisposable
     {
         public ulong? TotalBytes() => (ulong)gb << 30;
     }
-
-    private sealed class MemoryStore : ISessionStore
-    {
-        private Session? _session;
-        public Session? Load() => _session;
-        public void Save(Session session) => _session = session;
-        public void Forget() => _session = null;
-    }
 }

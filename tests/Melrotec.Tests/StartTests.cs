@@ -89,8 +89,7 @@ public class StartTests
     /// <summary>The window's own start with a saved session and a sign-in server that does not answer.</summary>
     private static async Task<(MainViewModel, RunReport)> StartDown(GameLayout layout)
     {
-        var store = new MemoryStore();
-        store.Save(new Session("token", "client", "uuid", "Steve", "steve", DateTimeOffset.UtcNow));
+        var store = new MemoryStore(new Session("token", "client", "uuid", "Steve", "steve", DateTimeOffset.UtcNow));
         var report = RunReport.Detached();
         var boot = new StartupState(default, layout, new LayoutState(true, true, null), LauncherLog.None, report);
         var drasl = new DraslClient(new HttpClient(new PlayStepsTests.DownHandler()), () => "c",
@@ -102,14 +101,6 @@ public class StartTests
         await (Task)typeof(MainWindowViewModel).GetMethod("StartAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(window, null)!;
         return (Assert.IsType<MainViewModel>(window.CurrentView), report);
-    }
-
-    private sealed class MemoryStore : ISessionStore
-    {
-        private Session? _s;
-        public Session? Load() => _s;
-        public void Save(Session session) => _s = session;
-        public void Forget() => _s = null;
     }
 
     [Fact]
