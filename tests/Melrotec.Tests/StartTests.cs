@@ -64,11 +64,11 @@ public class StartTests
         layout.Ensure();
 
         // Nothing installed: the main screen says so, without log buttons.
-        var (broken, _) = await StartDown(layout);
+        var (broken, _) = await StartDown(layout, ServerStatus.Down);
         Assert.Equal("Вход временно недоступен — попробуй позже", broken.ErrorText);
         Assert.False(broken.ShowLogActions);
 
-        // The installed pack is whole and the game server is off: «Играть» will run it.
+        // The installed pack is whole; the game server answers with its login signal off: «Играть» will run it.
         Directory.CreateDirectory(Path.Combine(layout.Instance, "mods"));
         File.WriteAllText(Path.Combine(layout.Instance, "mods", "a.jar"), "mod");
         var sha = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("mod")));
@@ -79,15 +79,20 @@ public class StartTests
         File.WriteAllText(Path.Combine(layout.State, "installed.json"), "{\"version\":\"20261201-1200-gabcdef0\","
             + "\"manifest_sha256\":\"" + Convert.ToHexStringLower(SHA256.HashData(manifest)) + "\",\"installed_at\":\"2026-12-01T12:00:00Z\"}");
 
-        var (ready, report) = await StartDown(layout);
+        var (ready, report) = await StartDown(layout, ServerStatus.Answered(0, 20, [], 0, SecureSignal.Off));
         Assert.Equal(LauncherErrors.TextDraslDownReady, ready.ReadyText);
         Assert.Null(ready.ErrorText);
         Assert.True(ready.PlayCommand.CanExecute(null));
         Assert.Equal("PLAY", report.Get("DRASL_DOWN_VERDICT"));
+
+        // The game server does not answer either: no signal, so no launch.
+        var (silent, silentReport) = await StartDown(layout, ServerStatus.Down);
+        Assert.Equal(LauncherErrors.TextDraslDownSilent, silent.ErrorText);
+        Assert.Equal("SILENT", silentReport.Get("DRASL_DOWN_VERDICT"));
     }
 
     /// <summary>The window's own start with a saved session and a sign-in server that does not answer.</summary>
-    private static async Task<(MainViewModel, RunReport)> StartDown(GameLayout layout)
+    private static async Task<(MainViewModel, RunReport)> StartDown(GameLayout layout, ServerStatus server)
     {
         var store = new MemoryStore(new Session("token", "client", "uuid", "Steve", "steve", DateTimeOffset.UtcNow));
         var report = RunReport.Detached();
@@ -95,7 +100,7 @@ public class StartTests
         var drasl = new DraslClient(new HttpClient(new PlayStepsTests.DownHandler()), () => "c",
             delay: (_, _) => Task.CompletedTask);
         var services = new LauncherServices(store, drasl, LauncherLog.None, report, null!, Layout: layout,
-            DraslDownProbe: new DraslDownProbe((_, _) => Task.FromResult(ServerStatus.Down),
+            DraslDownProbe: new DraslDownProbe((_, _) => Task.FromResult(server),
                 (_, _, _, _, _, _, _) => Task.FromResult(PointerSeen.Same)));
         var window = new MainWindowViewModel(boot, services);
         await (Task)typeof(MainWindowViewModel).GetMethod("StartAsync", BindingFlags.NonPublic | BindingFlags.Instance)!

@@ -127,9 +127,8 @@ public static class DraslDown
 
         ServerStatus status = await pingTask.ConfigureAwait(false);
         PointerSeen pointerValue = await pointerTask.ConfigureAwait(false);
-        // A server that does not answer is treated as Off, not Silent, so an unreachable server
-        // alone does not block play.
-        SecureSignal signal = status.Up ? status.Secure : SecureSignal.Off;
+        // A server that does not answer gives no signal, so Decide refuses it as Silent.
+        SecureSignal signal = status.Up ? status.Secure : SecureSignal.Unknown;
         return new DraslDownCollect(
             Decide(new DraslDownInput(true, false, true, true, signal, pointerValue)),
             signal,

@@ -262,7 +262,7 @@ public sealed partial record Manifest(
                         return Refuse("обязательный ключ: файл не из списка файлов версии");
                     }
                     if (section is null || section.Length > 128 || !KeySection().IsMatch(section) ||
-                        key is null || key.Length > MaxKeys || !KeyName().IsMatch(key))
+                        key is null || key.Length > 128 || !KeyName().IsMatch(key))
                     {
                         return Refuse("обязательный ключ: секция или имя не по контракту");
                     }
