@@ -44,10 +44,10 @@ public sealed record LauncherServices(
         /// <summary>
         /// Null until Save is called, and again after Forget, so Load returns null in those states.
         /// </summary>
-        private Melrotec.Core.Auth.Session _s;
-        public Melrotec.Core.Auth.Session Load() => _s;
-        public void Save(Melrotec.Core.Auth.Session session) => _s = session;
-        public void Forget() => _s = null;
+        private Melrotec.Core.Auth.Session _session;
+        public Melrotec.Core.Auth.Session Load() => _session;
+        public void Save(Melrotec.Core.Auth.Session session) => _session = session;
+        public void Forget() => _session = null;
     }
 
     /// <summary>Builds the production wiring: the Windows session store (in-memory fallback off Windows),

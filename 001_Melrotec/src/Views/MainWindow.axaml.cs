@@ -61,13 +61,12 @@ public partial class MainWindow : Window, IGameWindow
 
     private async Task<string?> PickFolderAsync()
     {
-        var dialog = new FolderPickerOpenOptions
+        var options = new FolderPickerOpenOptions
         {
             Title = "Куда поставить игру — папка только с латинскими буквами",
             AllowMultiple = false,
         };
-        var storage = StorageProvider;
-        var folders = await storage.OpenFolderPickerAsync(dialog);
+        var folders = await StorageProvider.OpenFolderPickerAsync(options);
         // An empty result means the user cancelled. TryGetLocalPath can also return null when the
         // folder has no local path.
         return folders.Count == 0 ? null : folders[0].TryGetLocalPath();
