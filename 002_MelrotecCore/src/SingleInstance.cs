@@ -44,7 +44,7 @@ public sealed class SingleInstance : IDisposable
 			{
 				return;
 			}
-			_listening = _signal.Listen(new Action(OnSignal));
+			_listening = _signal.Listen(OnSignal);
 		}
 	}
 

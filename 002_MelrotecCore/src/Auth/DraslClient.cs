@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Melrotec.Core.Game;
 using Melrotec.Core.Log;
 
 namespace Melrotec.Core.Auth;
@@ -11,7 +12,7 @@ namespace Melrotec.Core.Auth;
 /// <summary>Клиент Drasl authserver: authenticate, validate, refresh. Токен клиента читается через делегат.</summary>
 public sealed class DraslClient
 {
-    public const string DefaultBase = "https://auth.launcher.example/authlib-injector";
+    public const string DefaultBase = GamePins.AuthServerUrl;
     private static readonly TimeSpan[] Backoff = [ TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(8) ];
     private static readonly TimeSpan MaxRetryAfter = TimeSpan.FromSeconds(60);
     private static readonly JsonSerializerOptions BodyOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };

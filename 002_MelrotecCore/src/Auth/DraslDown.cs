@@ -141,23 +141,23 @@ public static class DraslDown
         return row switch
         {
             DraslDownRow.Play => (
-                "Вход временно недоступен — сервер в аварийном режиме, «Играть» запустит установленную версию",
+                LauncherErrors.TextDraslDownReady,
                 LauncherErrorCode.DraslDownPlayed,
                 true),
             DraslDownRow.PackChanged => (
-                "Сервер обновился, а скачать обновление без входа нельзя — подожди, пока вход вернётся",
+                LauncherErrors.TextDraslDownPackChanged,
                 LauncherErrorCode.DraslDownPackChanged,
                 false),
             DraslDownRow.ServerOn => (
-                "Вход временно недоступен, а сервер сейчас пускает только через вход — подожди, пока он вернётся",
+                LauncherErrors.TextDraslDownServerOn,
                 LauncherErrorCode.DraslDownServerOn,
                 false),
             DraslDownRow.Silent => (
-                "Вход и сервер не отвечают — попробуй позже",
+                LauncherErrors.TextDraslDownSilent,
                 LauncherErrorCode.DraslDownSilent,
                 false),
             _ => (
-                "Вход временно недоступен — попробуй позже",
+                SessionService.TextUnavailable,
                 LauncherErrorCode.SessionUnavailable,
                 false),
         };
@@ -176,12 +176,12 @@ public static class DraslDown
                     return SessionGate.EmergencyOk(
                         StubSession(saved),
                         c.Signal ?? SecureSignal.Off,
-                        "Вход временно недоступен — сервер в аварийном режиме, запускаю установленную версию");
+                        LauncherErrors.TextDraslDownPlayed);
                 }
 
                 return new SessionGate(
                     null,
-                    "Вход временно недоступен — попробуй позже",
+                    SessionService.TextUnavailable,
                     false,
                     false,
                     null,
@@ -199,7 +199,7 @@ public static class DraslDown
             default:
                 return new SessionGate(
                     null,
-                    "Вход временно недоступен — попробуй позже",
+                    SessionService.TextUnavailable,
                     false,
                     false,
                     null,

@@ -16,7 +16,7 @@ public sealed record SessionOutcome(SessionStatus Status, Session Session, strin
     /// </summary>
     public string ReportValue => Status.ToString().ToUpperInvariant();
 
-    // Дедлайн (D-36). Затянулся корень API — запуск не ждёт.
+    // Дедлайн. Затянулся корень API — запуск не ждёт.
     public bool ApiRootLate { get; init; }
     /// <summary>
     /// Always the deadline-guarded root task, so a late root can still be awaited after startup; it

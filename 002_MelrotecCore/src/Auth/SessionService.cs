@@ -26,7 +26,7 @@ public sealed class SessionService
 
     public const string TextUnavailable = "Вход временно недоступен — попробуй позже";
 
-    // Дедлайн корня API (D-36).
+    // Дедлайн корня API.
     public static readonly TimeSpan DefaultRootBudget = TimeSpan.FromSeconds(3);
 
     public TimeSpan RootBudget { get; }

@@ -3,14 +3,14 @@ using System.Text.RegularExpressions;
 
 namespace Melrotec.Core.Contract;
 
-/// <summary>Запись таблицы переносов (№7 §5.1).</summary>
+/// <summary>Запись таблицы переносов.</summary>
 public sealed partial record ManifestRebind(string Id, string Key, IReadOnlyList<string> From, string To, string Reason)
 {
     private static readonly string[] FieldNames = ["id", "key", "from", "to", "reason"];
 
     public const int MaxRebinds = 128, MaxFrom = 8, MaxIdLength = 64, MaxKeyLength = 128, MaxValueLength = 64, MaxReasonLength = 256;
 
-    /// <summary>№7 §1: «запись удалена пользователем» — в from запрещена, в to допустима.</summary>
+    /// <summary>«Запись удалена пользователем» — в from запрещена, в to допустима.</summary>
     public const string KeyUnknown = "key.keyboard.unknown";
 
     [GeneratedRegex("^[0-9]{2,4}(\\.[0-9]{1,2})?-[a-z0-9]+(-[a-z0-9]+)*\\z", RegexOptions.CultureInvariant)]
@@ -22,12 +22,12 @@ public sealed partial record ManifestRebind(string Id, string Key, IReadOnlyList
     [GeneratedRegex("^key\\.(keyboard|mouse)\\.[a-z0-9]+(\\.[a-z0-9]+)*(:(SHIFT|CONTROL|ALT))?\\z", RegexOptions.CultureInvariant)]
     public static partial Regex ValueRegex();
 
-    /// <summary>Регистронезависимый контроль всего reason — JBU-1 §4.3 (поверх №10 §7).</summary>
+    /// <summary>Регистронезависимый контроль всего reason.</summary>
     [GeneratedRegex("(?i)modrinth|forgecdn|curseforge|https?:", RegexOptions.CultureInvariant)]
     public static partial Regex ExternalRegex();
 
-    /// <summary>Поиск внешних слов по копии текста, в которой İ и ı сведены к i, а ſ — к s
-    /// (JBU-1 §4.4); остальные символы остаются как есть.</summary>
+    /// <summary>Поиск внешних слов по копии текста, в которой İ и ı сведены к i, а ſ — к s;
+    /// остальные символы остаются как есть.</summary>
     public static bool HasExternalWord(string text)
     {
         // Each replacement is one char for one char, so the copy keeps the input's length and can
@@ -45,9 +45,9 @@ public sealed partial record ManifestRebind(string Id, string Key, IReadOnlyList
     }
 
     /// <summary>
-    /// Контракт §5.1, БУС-12 «Б. Фатальные»: лимит 128 записей;
+    /// Фатальные нарушения: лимит 128 записей;
     /// id/key по грамматике; value по 64; from 1–8 без повторов; to вне from; уникальны id, key
-    /// и to среди записей; незнакомые поля запрещены; «не назначена» в from запрещена (D-06).
+    /// и to среди записей; незнакомые поля запрещены; «не назначена» в from запрещена.
     /// reason — строка 1–256 символов без управляющих символов и без внешних слов.
     /// Любое нарушение = rebinds:refused.
     /// </summary>

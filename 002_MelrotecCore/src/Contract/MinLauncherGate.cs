@@ -4,13 +4,13 @@ using System.Text.RegularExpressions;
 namespace Melrotec.Core.Contract;
 
 /// <summary>
-/// JBU-1 §4 — гейт min_launcher (контракт §0.2): при устаревшем лаунчере вместо запуска игры
-/// — ссылка на страницу загрузки новой версии (№7 §2.2).
+/// Гейт min_launcher: при устаревшем лаунчере вместо запуска игры
+/// — ссылка на страницу загрузки новой версии.
 /// Версии сравниваются покомпонентно по трём числам строгого semver.
 /// </summary>
 public static partial class MinLauncherGate
 {
-    /// <summary>Страница, куда ведёт отказ запуска (№7 §2.2 п. 3.6).</summary>
+    /// <summary>Страница, куда ведёт отказ запуска.</summary>
     public const string DownloadUrl = "https://launcher-downloads.example/launcher/";
     public const string TextTooOld = "Лаунчер устарел — скачай новую версию";
 
@@ -20,7 +20,7 @@ public static partial class MinLauncherGate
     /// <summary>
     /// true — лаунчер устарел и запуск только обновление. Своя версия может прийти с остатком после
     /// дефиса/плюса: снимаем остаток и берём строгий semver. min_launcher обязан быть строгим semver;
-    /// нечитаемое значение или указатель не объектом = отказ (fail-closed, №7 §2.3).
+    /// нечитаемое значение или указатель не объектом = отказ (fail-closed).
     /// Отсутствующий или null min_launcher — не ограничение.
     /// </summary>
     public static bool TooOld(JsonElement pointer, string ownVersion)

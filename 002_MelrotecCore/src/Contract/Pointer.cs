@@ -2,11 +2,11 @@ using System.Text.Json;
 
 namespace Melrotec.Core.Contract;
 
-/// <summary>Исход разбора указателя (№7 §5.2–5.3).</summary>
+/// <summary>Исход разбора указателя.</summary>
 public sealed record PointerParse(ContractVerdict Verdict, Pointer? Pointer, string? Reason);
 
 /// <summary>
-/// Указатель склада (плановый контракт №8 §5.2), не больше 65 536 байт.
+/// Указатель склада, не больше 65 536 байт.
 /// </summary>
 public sealed record Pointer(string Version, string ManifestPath, string ManifestSha256)
 {
@@ -36,7 +36,7 @@ public sealed record Pointer(string Version, string ManifestPath, string Manifes
             if (root.ValueKind is not JsonValueKind.Object)
                 return Refuse("указатель — не объект");
 
-            // Не схема 1 — схема склада новее (№7 §3.2.5).
+            // Не схема 1 — схема склада новее.
             if (!root.TryGetProperty("schema", out JsonElement sch)
                 || sch.ValueKind is not JsonValueKind.Number || !sch.TryGetInt32(out int schema) || schema != 1)
                 return new PointerParse(ContractVerdict.TooOld, null, "схема указателя не 1 — склад новее лаунчера");

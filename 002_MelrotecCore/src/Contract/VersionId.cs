@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Melrotec.Core.Contract;
 
-/// <summary>Версия склада YYYYMMDD-HHMM-gSHA7, сумма манифеста — строчный sha256 (плановый контракт №8 §3).</summary>
+/// <summary>Версия склада YYYYMMDD-HHMM-gSHA7, сумма манифеста — строчный sha256.</summary>
 public static partial class VersionId
 {
     /// <summary>

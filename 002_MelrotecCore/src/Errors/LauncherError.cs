@@ -1,3 +1,6 @@
+using Melrotec.Core.Auth;
+using Melrotec.Core.Contract;
+
 namespace Melrotec.Core.Errors;
 
 /// <summary>
@@ -96,7 +99,7 @@ public static class LauncherErrors
                     logs: false, send: false),
             // Retrying later is the honest answer, not "log back in".
             LauncherErrorCode.SessionUnavailable =>
-                E(code, "Вход временно недоступен — попробуй позже", LauncherErrorAction.RetryLater,
+                E(code, SessionService.TextUnavailable, LauncherErrorAction.RetryLater,
                     logs: false, send: false),
             // the server's verdict itself: the pack needs a login the player
             // does not have.
@@ -104,7 +107,7 @@ public static class LauncherErrors
                 E(code, TextRelogin, LauncherErrorAction.Login,
                     logs: false, send: false),
             LauncherErrorCode.TooOld =>
-                E(code, "Лаунчер устарел — скачай новую версию", LauncherErrorAction.DownloadLauncher,
+                E(code, MinLauncherGate.TextTooOld, LauncherErrorAction.DownloadLauncher,
                     logs: false, send: false),
             LauncherErrorCode.InstallFailed =>
                 E(code, TextInstallFailed, LauncherErrorAction.Retry,
@@ -210,11 +213,10 @@ public static class LauncherErrors
     /// </summary>
     public static string GameCrashText(int? exitCode, bool sendLogsBuilt = false)
     {
-        var head = TextGameCrashHead;
         var code = exitCode is { } c
             ? " (код " + c.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + ")"
             : string.Empty;
-        return head + code + ". "
+        return TextGameCrashHead + code + ". "
             + (sendLogsBuilt ? TextGameCrashTailSendLogs : TextGameCrashTail);
     }
 

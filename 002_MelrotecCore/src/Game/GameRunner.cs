@@ -18,7 +18,7 @@ namespace Melrotec.Core.Game;
 
 /// <summary>
 /// Порядок «Играть»: вход → обновления → подготовка → Java → Minecraft → NeoForge → запуск → ждать.
-/// Склад не ответил — запускает установленное с пометкой (D-16). Аварийный вход (D-06) идёт без склада.
+/// Склад не ответил — запускает установленное с пометкой. Аварийный вход идёт без склада.
 /// </summary>
 public sealed class GameRunner
 {
@@ -140,7 +140,7 @@ public sealed class GameRunner
         // block below is bypassed on this path.
         if (gate.IsEmergency)
         {
-            // Аварийный вход (D-06) берётся, только если вход дал заглушку, строка 5 и сервер в «выкл»;
+            // Аварийный вход берётся, только если вход дал заглушку, строка 5 и сервер в «выкл»;
             // иначе запуск отменяется.
             if (!IsStub(session) || gate.Row != DraslDownRow.Play || gate.Signal != SecureSignal.Off)
             {
@@ -151,7 +151,7 @@ public sealed class GameRunner
                 // that was not taken.
                 _report.Remove("SLP_SECURE");
                 _log.Error("аварийные ворота без заглушки, не строки 5 или без «выкл» — запуск отменён (D-06)");
-                return Fail(PlayOutcome.Failed, gate.Error ?? "Вход временно недоступен — попробуй позже",
+                return Fail(PlayOutcome.Failed, gate.Error ?? SessionService.TextUnavailable,
                     gate.Code ?? LauncherErrorCode.SessionUnavailable);
             }
             Stage(PlayStage.Sync);
@@ -166,7 +166,7 @@ public sealed class GameRunner
             if (IsStub(session))
             {
                 _log.Error("обычные ворота с заглушкой вместо токена — запуск отменён (D-06)");
-                return Fail(PlayOutcome.Failed, "Вход временно недоступен — попробуй позже",
+                return Fail(PlayOutcome.Failed, SessionService.TextUnavailable,
                     LauncherErrorCode.SessionUnavailable);
             }
 
@@ -177,7 +177,7 @@ public sealed class GameRunner
             switch (synced.Outcome)
             {
                 case SyncOutcome.StoreDownPlayedInstalled:
-                    warning = synced.Text; // D-16: установленное, с пометкой
+                    warning = synced.Text; // установленное, с пометкой
                     _log.Warn("склад не ответил — играю на установленной версии (D-16)");
                     progress.Report(new PlayProgress(PlayStage.Sync, synced.Text, 0, 0));
                     break;
@@ -203,7 +203,7 @@ public sealed class GameRunner
                 if (gate.Session is not null && (gate.IsEmergency || IsStub(gate.Session)))
                 {
                     _log.Warn("вход лёг посреди синхронизации — аварийная ветка в обычный запуск не берётся (D-06)");
-                    return Fail(PlayOutcome.Failed, "Вход временно недоступен — попробуй позже",
+                    return Fail(PlayOutcome.Failed, SessionService.TextUnavailable,
                         LauncherErrorCode.SessionUnavailable);
                 }
                 if (gate.Session is null)
@@ -424,7 +424,7 @@ public sealed class GameRunner
         _log.Warn("номер процесса игры не узнать — game.json не записан");
     }
 
-    /// <summary>TASK-25: сбой разбора с ненулевым кодом не маскируем под чистое закрытие.</summary>
+    /// <summary>Сбой разбора с ненулевым кодом не маскируем под чистое закрытие.</summary>
     private CrashCause ScanCrash(DateTime startedAtUtc, int? code)
     {
         try
@@ -440,7 +440,7 @@ public sealed class GameRunner
         }
     }
 
-    /// <summary>TASK-25/15: явный класс важнее общего exit!=0.</summary>
+    /// <summary>Явный класс важнее общего exit!=0.</summary>
     public static LauncherErrorCode CrashError(CrashCause cause, MemoryChoice memory) => cause switch
     {
         CrashCause.Oom => memory.Gb >= memory.MaxGb ? LauncherErrorCode.GameOomAtMax : LauncherErrorCode.GameOom,
@@ -528,7 +528,7 @@ public sealed class GameRunner
     private static LauncherErrorCode SessionCode(SessionGate gate)
         => gate.Code ?? (gate.NeedsLogin ? LauncherErrorCode.Relogin : LauncherErrorCode.SessionUnavailable);
 
-    /// <summary>Коды каталога для провалов синхронизации (ADR-0011). LocalLink — null: кода у него нет.</summary>
+    /// <summary>Коды каталога для провалов синхронизации. LocalLink — null: кода у него нет.</summary>
     public static LauncherErrorCode? SyncCode(SyncOutcome outcome) => outcome switch
     {
         SyncOutcome.StoreDownNoInstall => LauncherErrorCode.StoreDownNoInstall,

@@ -75,7 +75,7 @@ public static partial class LogBundle
         return names;
     }
 
-    /// <summary>Секретера + пределы + bundle.txt. <see cref="LogBundleStatus.Unsafe"/> — НЕ собирать.
+    /// <summary>SecretRedactor + пределы + bundle.txt. <see cref="LogBundleStatus.Unsafe"/> — НЕ собирать.
     /// ansi — только для тестов: дефолт вычисляется по машине.</summary>
     public static LogBundleResult Build(LogBundleInput input, LogBundleLimits? limits = null, Encoding? ansi = null)
     {
@@ -107,7 +107,7 @@ public static partial class LogBundle
             string redactedRaw = SecretRedactor.Redact(raw);
             if (HasSecret(redactedRaw, input.CurrentToken))
             {
-                // Лог лаунчера с формой токена после секретеры — посылка не собирается.
+                // Лог лаунчера с формой токена после SecretRedactor — посылка не собирается.
                 if (c.Kind == Kind.LauncherLog) return Unsafe();
                 dropped.Add(new LogBundleDrop(c.Name, ReasonToken));
                 continue;

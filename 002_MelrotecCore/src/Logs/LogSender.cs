@@ -54,7 +54,7 @@ public static class LogSender
         var token = input.CurrentToken;
         // Without a token nothing is built or sent; the counters stay at zero.
         if (string.IsNullOrEmpty(token))
-            return new LogSendResult(LogsResult.Relogin, null, "Нужно войти заново");
+            return new LogSendResult(LogsResult.Relogin, null, LauncherErrors.TextRelogin);
 
         // Building the archive runs off the calling thread; the token only cancels a start that
         // has not happened yet, not a Build already running.
@@ -79,7 +79,7 @@ public static class LogSender
             // Ровно один повтор со свежим входом.
             var fresh = refreshToken is null ? null : await refreshToken(ct).ConfigureAwait(false);
             if (fresh is null)
-                return new LogSendResult(LogsResult.Relogin, null, "Нужно войти заново", files, dropped, bytes);
+                return new LogSendResult(LogsResult.Relogin, null, LauncherErrors.TextRelogin, files, dropped, bytes);
             // Ordinal comparison, because tokens are opaque strings.
             if (string.Equals(fresh, token, StringComparison.Ordinal))
             {
@@ -98,13 +98,13 @@ public static class LogSender
         {
             LogUploadStatus.Ok => new LogSendResult(LogsResult.Ok, reply.Code,
                 TextDone(reply.Code!), files, dropped, bytes),
-            LogUploadStatus.Unauthorized => new LogSendResult(LogsResult.Relogin, null, "Нужно войти заново",
+            LogUploadStatus.Unauthorized => new LogSendResult(LogsResult.Relogin, null, LauncherErrors.TextRelogin,
                 files, dropped, bytes),
             LogUploadStatus.TooBig => new LogSendResult(LogsResult.TooBig, null, "Не получилось отправить логи — напиши Павлу",
                 files, dropped, bytes),
             LogUploadStatus.RateLimited => new LogSendResult(LogsResult.RateLimited, null,
                 LauncherErrors.LogsRateLimitedText(reply.RetryAfterSeconds), files, dropped, bytes),
-            LogUploadStatus.Down => new LogSendResult(LogsResult.Down, null, "Сервер логов недоступен — попробуй позже",
+            LogUploadStatus.Down => new LogSendResult(LogsResult.Down, null, LauncherErrors.TextLogsServerDown,
                 files, dropped, bytes),
             _ => new LogSendResult(LogsResult.Refused, null, "Не получилось отправить логи — напиши Павлу",
                 files, dropped, bytes),

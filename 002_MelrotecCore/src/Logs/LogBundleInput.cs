@@ -1,4 +1,3 @@
-using System.IO.Compression;
 
 namespace Melrotec.Core.Logs;
 
@@ -15,7 +14,7 @@ public sealed record LogBundleInput(
     DateTimeOffset Now,
     IReadOnlyList<string>? Consented = null)
 {
-    // The one-time code is kept out of the printed form.
+    // The current token is kept out of the printed form.
     public override string ToString() =>
         "LogBundleInput { Root = " + Root + ", LauncherVersion = " + LauncherVersion + " }";
 }
