@@ -40,5 +40,5 @@ public sealed record DraslDownProbe(
     /// <summary>
     /// Only the port varies; the host is fixed for every ping.
     /// </summary>
-    public static Melrotec.Core.Status.ServerListPing PingFor(int port) => new("play.game-server.example", port);
+    public static Melrotec.Core.Status.ServerListPing PingFor(int port) => new(Melrotec.Core.Game.GamePins.ServerHost, port);
 }

@@ -96,7 +96,7 @@ public sealed record LauncherServices(
             LockedElsewhere: lockedElsewhere,
             Probe: Core.Game.SystemProcessProbe.Instance,
             SelfUpdater: static feed => new Updates.SelfUpdate(feed), // Velopack, behind its one seam
-            StatusPing: new Core.Status.ServerListPing("play.game-server.example", 25565).PingAsync,
+            StatusPing: new Core.Status.ServerListPing(Core.Game.GamePins.ServerHost, Core.Game.GamePins.ServerPort).PingAsync,
             NewsLoader: ct => Core.News.NewsFeed.FetchAsync(NewsHttp.Value, ct),
             // The player's skin profile for the given account id, over the one shared skin client.
             SkinLoader: (id, ct) => new Core.Skin.SkinProfileClient(SkinHttp.Value).LoadAsync(id, ct),

@@ -70,7 +70,7 @@ public sealed class GameRunner
     private readonly HsErrScrubber _hsErr;
 
     public GameRunner(GameLayout layout, IPlaySteps steps, IGameWindow window, LauncherLog log, RunReport report,
-        int serverPort = 25565, Func<DateTimeOffset>? now = null, Func<IRealmsTrap>? realmsTrap = null,
+        int serverPort = GamePins.ServerPort, Func<DateTimeOffset>? now = null, Func<IRealmsTrap>? realmsTrap = null,
         CrashScanner? crash = null, GameGuard? guard = null, HsErrScrubber? hsErr = null)
     {
         // Ловушка Realms по умолчанию — на петле, порт 8080.
@@ -85,7 +85,7 @@ public sealed class GameRunner
         _report = report;
         _serverPort = serverPort;
         _now = now ?? (() => DateTimeOffset.Now);
-        QuickPlayTarget = LaunchArgs.QuickPlayAddress("play.game-server.example", serverPort);
+        QuickPlayTarget = LaunchArgs.QuickPlayAddress(GamePins.ServerHost, serverPort);
     }
 
     /// <summary>Адрес сервера, куда игра заходит сразу после старта.</summary>
@@ -250,19 +250,19 @@ public sealed class GameRunner
         }
 
         Step(progress, PlayStage.NeoForge, TextNeoForge);
-        NeoForgeResult ng;
+        NeoForgeResult neoForge;
         try
         {
             // NeoForge runs through the javaw returned above, so it cannot be moved before the
             // Minecraft step.
-            ng = await _steps.InstallNeoForgeAsync(javaw, ct).ConfigureAwait(false);
-            if (!ng.Ok)
+            neoForge = await _steps.InstallNeoForgeAsync(javaw, ct).ConfigureAwait(false);
+            if (!neoForge.Ok)
             {
                 // Не встал — одна повторная попытка.
-                _log.Warn("NeoForge не встал (код " + ng.ExitCode + ", пин " + (ng.MatchPin ? "сошёлся" : "не сошёлся")
+                _log.Warn("NeoForge не встал (код " + neoForge.ExitCode + ", пин " + (neoForge.MatchPin ? "сошёлся" : "не сошёлся")
                          + ") — переустанавливаю один раз");
                 // Only one retry; the second result is taken as final whatever it is.
-                ng = await _steps.InstallNeoForgeAsync(javaw, ct).ConfigureAwait(false);
+                neoForge = await _steps.InstallNeoForgeAsync(javaw, ct).ConfigureAwait(false);
             }
         }
         catch (GameInstallException gie)
@@ -277,11 +277,11 @@ public sealed class GameRunner
         }
         // The NeoForge keys are written even when the install failed, so the report shows the path
         // and pin state that led to the failure.
-        Set("NEO_PATH", ng.PathName);
-        Set("NEO_PATCHED_MATCH_PIN", ng.MatchPin ? "1" : "0");
-        Set("NEO_PICKED_UP_LINES", ng.PickedUpLines.ToString(CultureInfo.InvariantCulture));
-        Set("NEO_SKIPPED_ALREADY", ng.SkippedAlready ? "1" : "0");
-        if (!ng.Ok)
+        Set("NEO_PATH", neoForge.PathName);
+        Set("NEO_PATCHED_MATCH_PIN", neoForge.MatchPin ? "1" : "0");
+        Set("NEO_PICKED_UP_LINES", neoForge.PickedUpLines.ToString(CultureInfo.InvariantCulture));
+        Set("NEO_SKIPPED_ALREADY", neoForge.SkippedAlready ? "1" : "0");
+        if (!neoForge.Ok)
             return Fail(PlayOutcome.Failed, TextNeoForgeFailed, LauncherErrorCode.NeoForgeFailed);
 
         Step(progress, PlayStage.Launch, TextLaunch);
@@ -522,7 +522,7 @@ public sealed class GameRunner
     /// Compared ordinal and exact; any other token, including one differing only in case, is not a
     /// stub.
     /// </summary>
-    private static bool IsStub(LaunchSession session) => string.Equals(session.AccessToken, "jn-offline-stub", StringComparison.Ordinal);
+    private static bool IsStub(LaunchSession session) => string.Equals(session.AccessToken, DraslDown.StubToken, StringComparison.Ordinal);
 
     /// <summary>Код каталога для отказа входа: код ворот, иначе RELOGIN или SESSION_UNAVAILABLE.</summary>
     private static LauncherErrorCode SessionCode(SessionGate gate)

@@ -24,12 +24,12 @@ public sealed record LaunchRequest
     public required LaunchSession Session { get; init; }
 
     // The server quick play joins; only this host and its ports are accepted.
-    public string ServerHost { get; init; } = "play.game-server.example";
+    public string ServerHost { get; init; } = GamePins.ServerHost;
     /// <summary>
     /// Only 25565 and 25566 pass QuickPlayAddress, and only when QuickPlay is true; Build does not
     /// check the port otherwise.
     /// </summary>
-    public int ServerPort { get; init; } = 25565;
+    public int ServerPort { get; init; } = GamePins.ServerPort;
     /// <summary>
     /// Build throws below 2048, so a caller that sets this lower gets an ArgumentException, not a
     /// clamp.

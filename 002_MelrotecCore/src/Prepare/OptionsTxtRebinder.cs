@@ -164,7 +164,7 @@ public static class OptionsTxtRebinder
 
             // Two buttons already sharing a key in the file also count, so a change whose target
             // is already doubled is marked busy even if it adds no new clash.
-            List<ManifestRebind> busy = changes.Where(r => r.To != "key.keyboard.unknown" && count[r.To] >= 2).ToList();
+            List<ManifestRebind> busy = changes.Where(r => r.To != ManifestRebind.KeyUnknown && count[r.To] >= 2).ToList();
             if (busy.Count == 0)
             {
                 break;
@@ -207,8 +207,7 @@ public static class OptionsTxtRebinder
         if (bom)
         {
             // The BOM is restored only when the input had one; a file without it gets none added.
-            byte[] withBom = [.. Bom, .. output];
-            output = withBom;
+            output = [.. Bom, .. output];
         }
 
         // Самопроверка: собранные байты разбираются обратно и сверяются

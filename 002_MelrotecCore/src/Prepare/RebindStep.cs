@@ -115,7 +115,7 @@ public sealed class RebindStep
         try
         {
             // The limit is 1 MiB. A larger file is refused with a reason, not cut short.
-            current = ReadOrNull(options, 1_048_576, out string? why)!;
+            current = ReadOrNull(options, OptionsTxtRebinder.MaxBytes, out string? why)!;
             if (why is not null)
             {
                 return Refuse(total, why);
@@ -326,7 +326,7 @@ public sealed class RebindStep
             {
                 // Ids must pass the same pattern as manifest ids. A name that appears twice fails
                 // TryAdd, so the whole marker is rejected.
-                if (p.Name.Length > 64 || !ManifestRebind.IdRegex().IsMatch(p.Name)
+                if (p.Name.Length > ManifestRebind.MaxIdLength || !ManifestRebind.IdRegex().IsMatch(p.Name)
                     || p.Value.ValueKind != JsonValueKind.String
                     || Array.IndexOf(MarkerOutcomes, p.Value.GetString()) < 0
                     || !map.TryAdd(p.Name, p.Value.GetString()!))
@@ -477,7 +477,7 @@ public sealed class RebindStep
     {
         try
         {
-            byte[]? now = ReadOrNull(options, 1_048_576, out string? why);
+            byte[]? now = ReadOrNull(options, OptionsTxtRebinder.MaxBytes, out string? why);
             // The file must match the written bytes exactly. A missing file or a refusal reason
             // fails the check.
             if (why is not null || now is null || !now.AsSpan().SequenceEqual(applied.NewBytes!))
@@ -495,7 +495,7 @@ public sealed class RebindStep
             // Every row that was CHANGED must now read as ALREADY_NEW. Rows with other outcomes
             // are not checked here.
             return applied.Outcomes.Where(o => o.Outcome == RebindOutcome.Changed)
-                .All(o => current.TryGetValue(o.Id, out RebindOutcome now2) && now2 == RebindOutcome.AlreadyNew);
+                .All(o => current.TryGetValue(o.Id, out RebindOutcome outcomeNow) && outcomeNow == RebindOutcome.AlreadyNew);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -530,7 +530,7 @@ public sealed class RebindStep
 
         if (info.Length > maxBytes)
         {
-            // Integer division: with a limit of 1_048_576 the message says 1 MiB.
+            // Integer division: with OptionsTxtRebinder.MaxBytes the message says 1 MiB.
             why = "файл больше " + (maxBytes / 1024 / 1024) + " МиБ";
             return null;
         }

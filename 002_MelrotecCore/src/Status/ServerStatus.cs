@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Melrotec.Core.Game;
 
 namespace Melrotec.Core.Status;
 
@@ -75,7 +76,7 @@ public sealed class ServerListPing
     public const int MaxPacketBytes = 65536;
     public const int MaxJsonDepth = 16;
 
-    public ServerListPing(string host = "play.game-server.example", int port = 25565)
+    public ServerListPing(string host = GamePins.ServerHost, int port = GamePins.ServerPort)
     {
         Host = host;
         Port = port;

@@ -82,14 +82,14 @@ public sealed class StoreClient
     {
         if (!VersionId.IsSha256(sha256))
             throw new ArgumentException("sha256 не по контракту", nameof(sha256));
-        return new Uri(_base + "/pack/objects/" + sha256);
+        return new Uri(_base + Manifest.ObjectsPrefix + sha256);
     }
 
     public Task<StoreReply> GetPointerAsync(CancellationToken ct = default)
-        => GetSmallAsync(PointerUri, null, 64 * 1024, "указатель", ct);
+        => GetSmallAsync(PointerUri, null, Pointer.MaxBytes, "указатель", ct);
 
     public Task<StoreReply> GetManifestAsync(string version, string? token, CancellationToken ct = default)
-        => GetSmallAsync(ManifestUri(version), token, 16 * 1024 * 1024, "манифест", ct);
+        => GetSmallAsync(ManifestUri(version), token, Manifest.MaxBytes, "манифест", ct);
 
     /// <summary>Сборка запроса на объект (Content-Range проверит вызывающий).</summary>
     /// <param name="from">Смещение докачки; > 0 — Range: bytes={from}-</param>
