@@ -15,7 +15,7 @@ public sealed partial class CrashScanner
 {
     /// <summary>Сколько байт файла читаем: журнал может быть раздут, поэтому
     /// у него берём хвост, у отчёта и дампа — начало.</summary>
-    public const long TailBytes = 2L * 1024 * 1024;
+    public const long MaxReadBytes = 2L * 1024 * 1024;
 
     // Запас против разницы часов между нашей машиной и NTFS-меткой файла.
     private static readonly TimeSpan Slack = TimeSpan.FromSeconds(5);
@@ -228,7 +228,7 @@ public sealed partial class CrashScanner
             var length = fs.Length;
             // The cast cannot overflow, since count is at most 2 MiB. A 5 MiB log with tail=true
             // is read from offset 3 MiB to the end, while a 5 MiB report yields its first 2 MiB.
-            var count = (int)Math.Min(length, TailBytes);
+            var count = (int)Math.Min(length, MaxReadBytes);
             if (tail && length > count)
             {
                 fs.Seek(length - count, SeekOrigin.Begin);

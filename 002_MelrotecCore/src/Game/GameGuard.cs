@@ -88,8 +88,8 @@ public sealed class GameGuard : IDisposable
 
         if (r is not null && _probe.IsAlive(r.Pid)
             && string.Equals(_probe.Name(r.Pid), Path.GetFileNameWithoutExtension(r.Exe), StringComparison.OrdinalIgnoreCase)
-            && r.StartUtc is { } start && _probe.StartTimeUtc(r.Pid) is { } now
-            && (now - start).Duration() < TimeSpan.FromSeconds(2))
+            && r.StartUtc is { } start && _probe.StartTimeUtc(r.Pid) is { } liveStart
+            && (liveStart - start).Duration() < TimeSpan.FromSeconds(2))
         {
             return GameGuardState.GameRunning;
         }

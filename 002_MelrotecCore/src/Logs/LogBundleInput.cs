@@ -1,4 +1,3 @@
-
 namespace Melrotec.Core.Logs;
 
 /// <summary>

@@ -100,9 +100,9 @@ public static partial class NewsFeed
                 // Sorting happens before Take, so the newest MaxItems dated entries survive even
                 // if the feed lists them in another order. Equal dates keep feed order because the
                 // sort is stable.
-                List<NewsItem> out_ = acc.OrderByDescending(i => i.Date).Take(MaxItems).ToList();
+                List<NewsItem> newest = acc.OrderByDescending(i => i.Date).Take(MaxItems).ToList();
                 // A valid feed with no usable items gives Empty, not Bad.
-                return new NewsLoad(out_.Count > 0 ? NewsResult.Ok : NewsResult.Empty, out_);
+                return new NewsLoad(newest.Count > 0 ? NewsResult.Ok : NewsResult.Empty, newest);
             }
         }
         catch (JsonException)

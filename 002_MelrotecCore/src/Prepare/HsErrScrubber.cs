@@ -64,14 +64,14 @@ public sealed class HsErrScrubber
             foreach (var file in files)
                 switch (ScrubOne(file, sinceUtc, literal))
                 {
-                    case One.Clean:
+                    case FileOutcome.Clean:
                         found++;
                         break;
-                    case One.Scrubbed:
+                    case FileOutcome.Scrubbed:
                         found++;
                         scrubbed++;
                         break;
-                    case One.Skipped:
+                    case FileOutcome.Skipped:
                         break;
                     default:
                         found++;
@@ -87,7 +87,7 @@ public sealed class HsErrScrubber
     /// <summary>
     /// Один файл: читаем как Latin-1 — любые байты переживают чтение и запись без изменений.
     /// </summary>
-    private One ScrubOne(string file, DateTime? sinceUtc, string? literal)
+    private FileOutcome ScrubOne(string file, DateTime? sinceUtc, string? literal)
     {
         string? tmp = null;
         try
@@ -98,11 +98,11 @@ public sealed class HsErrScrubber
             // directory since the listing.
             if (!fi.Name.EndsWith(".log", StringComparison.Ordinal)
                 || IsLink(fi) || (fi.Attributes & FileAttributes.Directory) != 0 || !fi.Exists)
-                return One.Skipped;
+                return FileOutcome.Skipped;
             var mtime = fi.LastWriteTimeUtc;
             // The last-write time is read before any rewrite, so the same value can be put back
             // afterwards.
-            if (sinceUtc is { } since && mtime < since) return One.Skipped;
+            if (sinceUtc is { } since && mtime < since) return FileOutcome.Skipped;
 
             // An oversized report is counted as Failed rather than Skipped, so a possibly
             // unscrubbed token still shows up in the totals.
@@ -110,7 +110,7 @@ public sealed class HsErrScrubber
             {
                 // Больше потолка — в память не читаем.
                 _log.Warn("аварийный отчёт JVM больше 16 МБ — не тронут");
-                return One.Failed;
+                return FileOutcome.Failed;
             }
 
             // Latin-1 maps each byte to one char, so a report with any content round-trips byte
@@ -121,7 +121,7 @@ public sealed class HsErrScrubber
             if (literal is not null) clean = clean.Replace(literal, Mask, StringComparison.Ordinal);
             // Nothing is written when the text is unchanged, so a clean report keeps its bytes and
             // timestamp.
-            if (string.Equals(original, clean, StringComparison.Ordinal)) return One.Clean;
+            if (string.Equals(original, clean, StringComparison.Ordinal)) return FileOutcome.Clean;
 
             // Черновик рядом — одна файловая система, перемещение атомарно. На месте черновика
             // ссылка или каталог — не трогаем.
@@ -134,7 +134,7 @@ public sealed class HsErrScrubber
                 || Directory.Exists(tempPath))
             {
                 _log.Warn("аварийный отчёт JVM не вычищен: на месте черновика ссылка или каталог");
-                return One.Failed;
+                return FileOutcome.Failed;
             }
             // tmp is set only after the probe passes, so the finally block never deletes a path
             // that turned out to be a link or a directory.
@@ -153,12 +153,12 @@ public sealed class HsErrScrubber
             // Метка — как у файла: подчистка её не меняет; диагностика по отчёту остаётся возможна.
             File.SetLastWriteTimeUtc(file, mtime);
             _log.Warn("аварийный отчёт JVM: токен заменён на " + Mask);
-            return One.Scrubbed;
+            return FileOutcome.Scrubbed;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             _log.Warn($"аварийный отчёт JVM не вычищен ({e.GetType().Name})");
-            return One.Failed;
+            return FileOutcome.Failed;
         }
         finally
         {
@@ -182,5 +182,5 @@ public sealed class HsErrScrubber
 
     private static string I(int v) => v.ToString(CultureInfo.InvariantCulture);
 
-    private enum One { Skipped, Clean, Scrubbed, Failed }
+    private enum FileOutcome { Skipped, Clean, Scrubbed, Failed }
 }

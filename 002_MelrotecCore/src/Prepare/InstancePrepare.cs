@@ -129,7 +129,7 @@ public sealed class InstancePrepare
             hs = HsCleanResult.Nothing;
         }
 
-        // hs_err_*.log / replay_pid*.log в папках журналов, игры и временных файлов
+        // hs_err_pid*.log в папках журналов, игры и временных файлов
         HsErrScrubResult hsErr;
         try
         {

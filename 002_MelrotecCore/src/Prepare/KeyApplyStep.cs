@@ -139,11 +139,11 @@ public sealed class KeyApplyStep
             var after = ReadOrNull(full, out var whyAfter);
             if (whyAfter == null && after != null)
             {
-                var after2 = TomlKeyApplier.ApplyBytes(after, keys, "\n");
+                var recheck = TomlKeyApplier.ApplyBytes(after, keys, "\n");
                 // The file counts as settled only if a second apply would change nothing: every
                 // key reads back as Already.
-                settled = !after2.Result.Refused
-                    && after2.Result.Keys.All(k => k.Outcome == KeyOutcome.Already);
+                settled = !recheck.Result.Refused
+                    && recheck.Result.Keys.All(k => k.Outcome == KeyOutcome.Already);
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -75,21 +75,19 @@ public static class SkinModel
                 ? new(SkinPartKind.LeftLeg, 0, new(0f, 0f, -2f), new(4f, 12f, 4f), 0, 16, true)
                 : new(SkinPartKind.LeftLeg, 0, new(0f, 0f, -2f), new(4f, 12f, 4f), 16, 48),
         };
-        // layers is the same list as parts, so the overlay additions land in parts.
-        var layers = parts;
         // A legacy sheet carries only a head overlay; it is added unless the caller turns it off.
         if (!legacy || legacyHat)
-            layers.Add(new(SkinPartKind.Head, 1, new(-4f, 24f, -4f), new(8f, 8f, 8f), 32, 0, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.Head, 1, new(-4f, 24f, -4f), new(8f, 8f, 8f), 32, 0, false, OverlayInflate));
         if (!legacy)
         {
-            layers.Add(new(SkinPartKind.Body, 1, new(-4f, 12f, -2f), new(8f, 12f, 4f), 16, 32, false, OverlayInflate));
-            layers.Add(new(SkinPartKind.RightArm, 1, new(-4f - arm, 12f, -2f), new(arm, 12f, 4f), 40, 32, false, OverlayInflate));
-            layers.Add(new(SkinPartKind.LeftArm, 1, new(4f, 12f, -2f), new(arm, 12f, 4f), 48, 48, false, OverlayInflate));
-            layers.Add(new(SkinPartKind.RightLeg, 1, new(-4f, 0f, -2f), new(4f, 12f, 4f), 0, 32, false, OverlayInflate));
-            layers.Add(new(SkinPartKind.LeftLeg, 1, new(0f, 0f, -2f), new(4f, 12f, 4f), 0, 48, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.Body, 1, new(-4f, 12f, -2f), new(8f, 12f, 4f), 16, 32, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.RightArm, 1, new(-4f - arm, 12f, -2f), new(arm, 12f, 4f), 40, 32, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.LeftArm, 1, new(4f, 12f, -2f), new(arm, 12f, 4f), 48, 48, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.RightLeg, 1, new(-4f, 0f, -2f), new(4f, 12f, 4f), 0, 32, false, OverlayInflate));
+            parts.Add(new(SkinPartKind.LeftLeg, 1, new(0f, 0f, -2f), new(4f, 12f, 4f), 0, 48, false, OverlayInflate));
         }
-        if (cape) layers.Add(Cape());
-        return layers;
+        if (cape) parts.Add(Cape());
+        return parts;
     }
 
     public static SkinPart Cape()
@@ -187,8 +185,8 @@ public static class SkinModel
         // Perspective factor: a point at turned depth z is scaled by D / (D - z). Example: D = 40,
         // z = 8 gives 1.25. z must stay below CameraDistance or the factor flips sign or divides
         // by zero.
-        var depth = vp.CameraDistance / (vp.CameraDistance - m.Z);
-        return new(vp.Width / 2f + m.X * vp.Scale * depth, vp.Height / 2f - m.Y * vp.Scale * depth);
+        var perspective = vp.CameraDistance / (vp.CameraDistance - m.Z);
+        return new(vp.Width / 2f + m.X * vp.Scale * perspective, vp.Height / 2f - m.Y * vp.Scale * perspective);
     }
 
     /// <summary>One part's visible quads, turned to the camera and projected.</summary>

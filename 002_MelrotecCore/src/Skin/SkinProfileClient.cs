@@ -209,17 +209,17 @@ public sealed partial class SkinProfileClient
             return new SkinProfile(null, capeBytes, false, SkinResult.Default, false);
         }
 
-        var (skinBytes, skinSize, skinDown) = await TextureAsync(refs.SkinUrl, isCape: false, ct).ConfigureAwait(false);
+        var (skinBytes, skinHeight, skinDown) = await TextureAsync(refs.SkinUrl, isCape: false, ct).ConfigureAwait(false);
         if (skinBytes is null)
         {
             return new SkinProfile(null, capeBytes, false, skinDown ? SkinResult.Down : SkinResult.Default, false);
         }
         // The slim flag is only honoured when the skin itself downloaded and passed the size
         // check.
-        return new SkinProfile(skinBytes, capeBytes, refs.Slim, SkinResult.Own, skinSize == 32);
+        return new SkinProfile(skinBytes, capeBytes, refs.Slim, SkinResult.Own, skinHeight == 32);
     }
 
-    private async Task<(byte[]? Png, int Width, bool Down)> TextureAsync(string? url, bool isCape, CancellationToken ct)
+    private async Task<(byte[]? Png, int Height, bool Down)> TextureAsync(string? url, bool isCape, CancellationToken ct)
     {
         if (!IsTextureUrl(url)) return (null, 0, false);
         try

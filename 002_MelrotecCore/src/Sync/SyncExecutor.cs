@@ -16,7 +16,7 @@ namespace Melrotec.Core.Sync;
 /// size = −1 — reparse point: по нашей конвенции он чужой.
 public sealed record DiskEntry(long Size, string? Sha256);
 
-/// Шаг 4: качает блобы, раскладывает копии одинаковых файлов, удаляет лишнее
+/// Качает блобы, раскладывает копии одинаковых файлов, удаляет лишнее
 /// и записывает манифест как установленный. Из упавших задач наружу уходит
 /// самое тяжёлое исключение, а не первое.
 public sealed class SyncExecutor
@@ -60,7 +60,7 @@ public sealed class SyncExecutor
         var sw = Stopwatch.StartNew();
         var files = new ConcurrentDictionary<string, DiskEntry>(StringComparer.Ordinal);
         var tools = new ConcurrentDictionary<string, DiskEntry>(StringComparer.Ordinal);
-        var entries = new List<(string adr, string full, long size, bool is7z, bool isTool)>();
+        var entries = new List<(string path, string full, long size, bool hashable, bool isTool)>();
 
         foreach (var f in manifest.Files)
         {
@@ -70,7 +70,7 @@ public sealed class SyncExecutor
             entries.Add((f.Path, full, f.Size, f.Mode == PackFileMode.Pack, isTool: false));
         }
         foreach (var t in manifest.Tools)
-            entries.Add((t.FileName, Path.Combine(paths.Tools, t.FileName), t.Size, is7z: true, isTool: true));
+            entries.Add((t.FileName, Path.Combine(paths.Tools, t.FileName), t.Size, hashable: true, isTool: true));
         Parallel.ForEach(entries,
             new ParallelOptions { MaxDegreeOfParallelism = Parallelism, CancellationToken = ct },
             e =>
@@ -84,7 +84,7 @@ public sealed class SyncExecutor
                     // reparse point — чужое окно в игровую папку.
                     entry = new DiskEntry(-1, null);
                 // не пак или размер другой — без хэша.
-                else if (!e.is7z || fi.Length != e.size) entry = new DiskEntry(fi.Length, null);
+                else if (!e.hashable || fi.Length != e.size) entry = new DiskEntry(fi.Length, null);
                 else
                 {
                     // Only pack files whose size matches get hashed. A read failure leaves the
@@ -93,7 +93,7 @@ public sealed class SyncExecutor
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     { entry = new DiskEntry(fi.Length, null); }
                 }
-                (e.isTool ? tools : files)[e.adr] = entry;
+                (e.isTool ? tools : files)[e.path] = entry;
             });
         return new DiskSnapshot(files, tools, sw.ElapsedMilliseconds);
     }
@@ -203,12 +203,12 @@ public sealed class SyncExecutor
         catch { throw Worst(tasks, ct); }
         _step("after-downloads");
 
-        var changed = new List<string>();
+        var deleted = new List<string>();
         // Deletes run only after all downloads succeed. A failed delete is logged and skipped, so
         // it never aborts the sync.
-        foreach (var adr in plan.Deletes)
-            if (SafeDelete(paths.Instance, adr))
-                changed.Add(adr);
+        foreach (var path in plan.Deletes)
+            if (SafeDelete(paths.Instance, path))
+                deleted.Add(path);
         _step("after-deletes");
 
         // The order is manifest, then installed record, then pending cleared. A crash between
@@ -218,7 +218,7 @@ public sealed class SyncExecutor
         state.WriteInstalled(new InstalledRecord(manifest.Version, manifestSha256, DateTimeOffset.UtcNow));
         state.ClearPending();
         _step("after-installed");
-        return new ExecResult(objects, toolsDownloaded, changed);
+        return new ExecResult(objects, toolsDownloaded, deleted);
     }
 
     /// Самое тяжёлое исключение упавших задач: отказ авторизации, затем отказ

@@ -62,9 +62,9 @@ public static class SyncPlanner
 
         var keep = new HashSet<string>(manifest.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
 
-        var former = new Dictionary<string, (string path, bool personal, bool settings)>(StringComparer.OrdinalIgnoreCase);
+        var former = new Dictionary<string, (string path, bool personal, bool inPrevious)>(StringComparer.OrdinalIgnoreCase);
         // Merges file entries across manifests: a path stays personal if any manifest marked it
-        // so, and settings is true if the previous manifest listed it.
+        // so, and inPrevious is true if the previous manifest listed it.
         void AddManifest(Manifest? m, bool isPrevious)
         {
             foreach (var f in m?.Files ?? [])
@@ -72,7 +72,7 @@ public static class SyncPlanner
                 // Any non-default mode counts as personal here, not only Personal.
                 var personal = f.Mode != default;
                 former[f.Path] = former.TryGetValue(f.Path, out var got)
-                    ? (got.path, got.personal || personal, got.settings || isPrevious)
+                    ? (got.path, got.personal || personal, got.inPrevious || isPrevious)
                     : (f.Path, personal, isPrevious);
             }
         }
@@ -86,16 +86,16 @@ public static class SyncPlanner
 
         var deletes = new List<string>();
         var removedPersonalKept = 0;
-        foreach (var (path, personal, settings) in former.Values)
+        foreach (var (path, personal, inPrevious) in former.Values)
             if (!keep.Contains(path))
             {
                 // Personal files are never deleted; only those named by the previous manifest are
                 // counted as kept.
                 if (!personal) deletes.Add(path);
-                else if (settings) removedPersonalKept++;
+                else if (inPrevious) removedPersonalKept++;
             }
 
-        var tools2 = manifest.Tools.Select(t =>
+        var plannedTools = manifest.Tools.Select(t =>
         {
             tools.TryGetValue(t.FileName, out var e);
             var reason = e == null ? SyncReason.New
@@ -104,6 +104,6 @@ public static class SyncPlanner
             return new PlannedTool(t, reason);
         }).ToList();
 
-        return new SyncPlan(planned, tools2, deletes, removedPersonalKept);
+        return new SyncPlan(planned, plannedTools, deletes, removedPersonalKept);
     }
 }

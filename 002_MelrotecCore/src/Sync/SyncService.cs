@@ -213,13 +213,13 @@ public sealed class SyncService
             }
             else
             {
-                StoreReply mr;
+                StoreReply manifestReply;
                 // Each 401 asks for a refresh. RefreshTokenAsync allows one refresh per run, so
                 // the manifest is requested at most twice.
                 while (true)
                 {
-                    mr = await _store.GetManifestAsync(version, context.token, ct).ConfigureAwait(false);
-                    if (mr.Code != 401)
+                    manifestReply = await _store.GetManifestAsync(version, context.token, ct).ConfigureAwait(false);
+                    if (manifestReply.Code != 401)
                     {
                         break;
                     }
@@ -233,41 +233,41 @@ public sealed class SyncService
                             break;
                     }
                 }
-                if (mr.Code == 401)
+                if (manifestReply.Code == 401)
                 {
                     return Finish(new SyncResult(SyncOutcome.Relogin, version, TextRelogin, stats));
                 }
                 // No response (code 0), 5xx and 429 count as the store being down. Any other
                 // non-success code is a refusal.
-                if (mr.Code == 0 || mr.Code >= 500 || mr.Code == 429)
+                if (manifestReply.Code == 0 || manifestReply.Code >= 500 || manifestReply.Code == 429)
                 {
                     return Finish(await OfflineAsync(installed, stats, ct).ConfigureAwait(false));
                 }
-                if (!mr.Ok)
+                if (!manifestReply.Ok)
                 {
-                    _log.Warn("манифест: ответ " + mr.Code + " " + mr.Problem);
+                    _log.Warn("манифест: ответ " + manifestReply.Code + " " + manifestReply.Problem);
                     return Finish(new SyncResult(SyncOutcome.Refused, version, TextRefused, stats));
                 }
                 // The sha is checked on the raw bytes before parsing, so unverified content is
                 // never parsed. The comparison is ordinal against lowercase hex.
-                if (Sha(mr.Body!) != expectSha)
+                if (Sha(manifestReply.Body!) != expectSha)
                 {
                     _log.Warn("манифест: sha256 не совпал с указателем — версия отвергнута");
                     return Finish(new SyncResult(SyncOutcome.Refused, version, TextRefused, stats));
                 }
-                var parsed3 = Manifest.Parse(mr.Body!, version);
-                _log.Info("манифест " + version + ": " + parsed3.Reason);
-                if (parsed3.Verdict == ContractVerdict.TooOld)
+                var parsedManifest = Manifest.Parse(manifestReply.Body!, version);
+                _log.Info("манифест " + version + ": " + parsedManifest.Reason);
+                if (parsedManifest.Verdict == ContractVerdict.TooOld)
                 {
                     return Finish(new SyncResult(SyncOutcome.TooOld, version,
                         "Лаунчер устарел — скачай новую версию", stats));
                 }
-                if (parsed3.Verdict != ContractVerdict.Ok)
+                if (parsedManifest.Verdict != ContractVerdict.Ok)
                 {
                     return Finish(new SyncResult(SyncOutcome.Refused, version, TextRefused, stats));
                 }
-                manifest = parsed3.Manifest!;
-                manifestBytes = mr.Body!;
+                manifest = parsedManifest.Manifest!;
+                manifestBytes = manifestReply.Body!;
             }
             stats.Files = manifest.Files.Count;
 

@@ -25,7 +25,7 @@ public sealed partial class SelfUpdateFlow
 
     public static readonly IReadOnlyList<string> FileResults = ["APPLYING", "FAILED", "APPLY_FAILED", "APPLIED"];
 
-    private readonly ISelfUpdate _u;
+    private readonly ISelfUpdate _updater;
     private readonly SelfUpdateFeedKind _feed;
     private readonly string _current;
     private readonly Func<bool> _gameRunning;
@@ -57,7 +57,7 @@ public sealed partial class SelfUpdateFlow
         TimeSpan? downloadBudget = null,
         Func<DateTimeOffset>? clock = null)
     {
-        _u = updater;
+        _updater = updater;
         _feed = feed;
         _current = currentVersion;
         _gameRunning = gameRunning;
@@ -112,7 +112,7 @@ public sealed partial class SelfUpdateFlow
         bool installed;
         try
         {
-            installed = _u.IsInstalled;
+            installed = _updater.IsInstalled;
         }
         catch (Exception e)
         {
@@ -179,7 +179,7 @@ public sealed partial class SelfUpdateFlow
             }
         }
 
-        PreviousAttempt? deferFor = null;
+        PreviousAttempt? deferredAttempt = null;
         // Postpones only a version that failed at least FailsBeforeDefer times from this same
         // version within DeferFor. A negative age (clock moved back) or a zero At, which is age
         // since 1970, does not postpone.
@@ -187,7 +187,7 @@ public sealed partial class SelfUpdateFlow
             p.From == _current &&
             p.Fails >= FailsBeforeDefer
             && _clock().ToUnixTimeSeconds() - p.At is >= 0 and var age && age < DeferFor.TotalSeconds)
-            deferFor = p;
+            deferredAttempt = p;
 
         string? target;
         using (var checkCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -195,7 +195,7 @@ public sealed partial class SelfUpdateFlow
             Task<string?> check;
             try
             {
-                check = _u.CheckAsync(checkCts.Token);
+                check = _updater.CheckAsync(checkCts.Token);
             }
             catch (Exception e)
             {
@@ -205,9 +205,9 @@ public sealed partial class SelfUpdateFlow
 
             // The delay watches only ct, so a caller cancel wakes this wait and is rethrown on the
             // next line instead of being reported as a timeout.
-            var by = await Task.WhenAny(check, Task.Delay(_checkBudget, ct)).ConfigureAwait(false);
+            var first = await Task.WhenAny(check, Task.Delay(_checkBudget, ct)).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
-            if (by != check)
+            if (first != check)
             {
                 checkCts.Cancel();
                 // The abandoned check is observed so a later fault is not left unobserved.
@@ -246,10 +246,10 @@ public sealed partial class SelfUpdateFlow
 
         // The postponement applies only to the exact version that failed; a newer offer is still
         // tried.
-        if (deferFor is not null && target == deferFor.To)
+        if (deferredAttempt is not null && target == deferredAttempt.To)
         {
             _log.Info(
-                $"самообновление: {target} уже проваливалось {deferFor.Fails} раза подряд — отложено до суток от последнего, играем на {_current}");
+                $"самообновление: {target} уже проваливалось {deferredAttempt.Fails} раза подряд — отложено до суток от последнего, играем на {_current}");
             return Done(SelfUpdateResult.Deferred);
         }
 
@@ -293,7 +293,7 @@ public sealed partial class SelfUpdateFlow
         _log.Info($"самообновление: пакет {target} сверен — применяю и перезапускаю лаунчер без аргументов");
         try
         {
-            _u.ApplyAndRestart();
+            _updater.ApplyAndRestart();
         }
         catch (Exception e)
         {
@@ -313,7 +313,7 @@ public sealed partial class SelfUpdateFlow
     {
         using var dlCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var watch = new StallWatch(progress);
-        var dl = _u.DownloadAsync(watch, dlCts.Token);
+        var dl = _updater.DownloadAsync(watch, dlCts.Token);
         // The poll is a quarter of the smaller budget, clamped to 10–1000 ms. With the defaults
         // (90 s stall, 5 min total) it is 1000 ms.
         var poll = TimeSpan.FromMilliseconds(Math.Clamp(
@@ -349,7 +349,7 @@ public sealed partial class SelfUpdateFlow
     {
         try
         {
-            _u.DiscardDownloaded(version);
+            _updater.DiscardDownloaded(version);
         }
         catch (Exception e)
         {
